@@ -1021,7 +1021,7 @@ internal sealed class AutoSkillRotationConfig
 
         // Empty entries are kept, so "5,,7" yields three tokens and the empty one fails int
         // parsing; a trailing comma adds a token and fails the count check.
-        string[] tokens = text.Split([',', ';'], StringSplitOptions.TrimEntries);
+        string[] tokens = text.Split([',', ';']).Select(t => t.Trim()).ToArray();
         if (tokens.Length != ruleCount)
         {
             priorities = [];
@@ -1077,7 +1077,7 @@ internal sealed class AutoSkillRotationConfig
         }
 
         // Empty entries are kept here too, so every position must hold a number.
-        string[] tokens = text.Split([',', ';'], StringSplitOptions.TrimEntries);
+        string[] tokens = text.Split([',', ';']).Select(t => t.Trim()).ToArray();
         if (tokens.Length != ruleCount)
         {
             castDelays = [];
@@ -1256,7 +1256,7 @@ internal sealed class AutoSkillRotationConfig
         {
             // Limiting the part count keeps extra separators in the last part: "D2:500:inactive:x"
             // gives "inactive:x" as its third part, which then fails the state check.
-            string[] parts = token.Split([':', '='], includesHpThreshold ? 4 : 3, StringSplitOptions.TrimEntries);
+            string[] parts = token.Split([':', '='], includesHpThreshold ? 4 : 3).Select(p => p.Trim()).ToArray();
             string keyText = parts[0];
             if (!Form1.KeyParser.TryParse(keyText, out Keys key))
             {
@@ -1351,7 +1351,7 @@ internal sealed class AutoSkillRotationConfig
         foreach (string token in SplitList(text))
         {
             // At most three parts, so the state segment is the last one allowed.
-            string[] parts = token.Split([':', '='], 3, StringSplitOptions.TrimEntries);
+            string[] parts = token.Split([':', '='], 3).Select(p => p.Trim()).ToArray();
             // A bare key or an empty segment such as "5:" is rejected before the key parser runs.
             if (parts.Length < 2 || string.IsNullOrWhiteSpace(parts[0]) || string.IsNullOrWhiteSpace(parts[1]))
             {
@@ -1458,6 +1458,6 @@ internal sealed class AutoSkillRotationConfig
     /// rules.
     /// </summary>
     private static IEnumerable<string> SplitList(string text) =>
-        text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        text.Split([',', ';']).Select(t => t.Trim())
             .Where(token => token.Length > 0);
 }

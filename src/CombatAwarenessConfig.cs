@@ -481,7 +481,7 @@ internal sealed class CombatAwarenessConfig
         var result = new System.Collections.Generic.List<SkillSlotConfig>();
         // Empty and blank entries are dropped and whitespace is trimmed around each entry, so a
         // trailing ';' is harmless.
-        foreach (var item in encoded.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var item in encoded.Split(';').Select(e => e.Trim()).Where(e => e != ""))
         {
             var parts = item.Split('|');
             // An entry with fewer than seven fields, or with any non-integer among them, is
