@@ -137,7 +137,7 @@ internal sealed class ActivationVerificationClient : IActivationVerificationClie
 
             try
             {
-                await using Stream content = await response.Content
+                using Stream content = await response.Content
                     .ReadAsStreamAsync(cancellationToken);
                 ActivationResponse? result = await JsonSerializer.DeserializeAsync<ActivationResponse>(
                     content,

@@ -21,12 +21,11 @@ internal interface IActivationVerificationClient
     Task<ActivationVerificationResult> VerifyAsync(string normalizedCode, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Implementations that do not override this overload ignore the credential and fall back to
-    /// the two-argument check.
+    /// Implementations that have no use for the credential ignore it and fall back to the
+    /// two-argument check.
     /// </summary>
     Task<ActivationVerificationResult> VerifyAsync(
         string normalizedCode,
         string? calibrationSubjectCredential,
-        CancellationToken cancellationToken)
-        => VerifyAsync(normalizedCode, cancellationToken);
+        CancellationToken cancellationToken);
 }

@@ -12,6 +12,11 @@ partial class Form1
     private FuturisticButton btnAddProfile = null!;
     private FuturisticButton btnRenameProfile = null!;
     private FuturisticButton btnDeleteProfile = null!;
+    private FuturisticGroupBox groupActivation = null!;
+    private TextBox txtActivationCode = null!;
+    private FuturisticButton btnActivate = null!;
+    private LinkLabel lnkGetActivationCode = null!;
+    private Label lblActivationStatus = null!;
     private NotifyIcon notifyIcon = null!;
     private ContextMenuStrip trayMenu = null!;
     private ToolStripMenuItem trayShowMenuItem = null!;
@@ -38,12 +43,18 @@ partial class Form1
         btnAddProfile = new FuturisticButton();
         btnRenameProfile = new FuturisticButton();
         btnDeleteProfile = new FuturisticButton();
+        groupActivation = new FuturisticGroupBox();
+        txtActivationCode = new TextBox();
+        btnActivate = new FuturisticButton();
+        lnkGetActivationCode = new LinkLabel();
+        lblActivationStatus = new Label();
         notifyIcon = new NotifyIcon(components);
         trayMenu = new ContextMenuStrip(components);
         trayShowMenuItem = new ToolStripMenuItem();
         trayExitMenuItem = new ToolStripMenuItem();
         groupsPanel.SuspendLayout();
         groupProfiles.SuspendLayout();
+        groupActivation.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -51,6 +62,7 @@ partial class Form1
         // 
         groupsPanel.AutoScroll = true;
         groupsPanel.Controls.Add(groupProfiles);
+        groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -110,6 +122,51 @@ partial class Form1
         btnDeleteProfile.TabIndex = 4;
         btnDeleteProfile.Text = "Delete";
         // 
+        // groupActivation
+        // 
+        groupActivation.Controls.Add(txtActivationCode);
+        groupActivation.Controls.Add(btnActivate);
+        groupActivation.Controls.Add(lnkGetActivationCode);
+        groupActivation.Controls.Add(lblActivationStatus);
+        groupActivation.Name = "groupActivation";
+        groupActivation.Size = new Size(360, 176);
+        groupActivation.TabIndex = 1;
+        groupActivation.TabStop = false;
+        groupActivation.Text = "Activation";
+        // 
+        // txtActivationCode
+        // 
+        txtActivationCode.Location = new Point(12, 24);
+        txtActivationCode.Name = "txtActivationCode";
+        txtActivationCode.Size = new Size(200, 23);
+        txtActivationCode.TabIndex = 0;
+        // 
+        // btnActivate
+        // 
+        btnActivate.Location = new Point(222, 22);
+        btnActivate.Name = "btnActivate";
+        btnActivate.Size = new Size(126, 28);
+        btnActivate.TabIndex = 1;
+        btnActivate.Text = "Activate";
+        // 
+        // lnkGetActivationCode
+        // 
+        lnkGetActivationCode.ActiveLinkColor = FuturisticPalette.Text;
+        lnkGetActivationCode.AutoSize = true;
+        lnkGetActivationCode.LinkColor = FuturisticPalette.Accent;
+        lnkGetActivationCode.Location = new Point(12, 56);
+        lnkGetActivationCode.Name = "lnkGetActivationCode";
+        lnkGetActivationCode.TabIndex = 2;
+        lnkGetActivationCode.TabStop = true;
+        lnkGetActivationCode.Text = "Get a code";
+        // 
+        // lblActivationStatus
+        // 
+        lblActivationStatus.Location = new Point(12, 80);
+        lblActivationStatus.Name = "lblActivationStatus";
+        lblActivationStatus.Size = new Size(336, 88);
+        lblActivationStatus.TabIndex = 3;
+        // 
         // notifyIcon
         // 
         notifyIcon.ContextMenuStrip = trayMenu;
@@ -147,6 +204,8 @@ partial class Form1
         Text = "Game Auto";
         groupProfiles.ResumeLayout(false);
         groupProfiles.PerformLayout();
+        groupActivation.ResumeLayout(false);
+        groupActivation.PerformLayout();
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

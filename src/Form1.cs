@@ -13,6 +13,7 @@ internal sealed partial class Form1 : Form
     {
         _activationSession = activationSession;
         InitializeComponent();
+        InitializeActivation();
 
         trayShowMenuItem.Click += (_, _) => RestoreAfterSecondInstanceLaunch();
         trayExitMenuItem.Click += (_, _) => Close();
