@@ -87,6 +87,15 @@ internal enum ScreenGaugeDetectionMode
     MissingHpBackground,
 }
 
+/// <summary>Which rules of the library contract a shareable region follows.</summary>
+internal enum SharedCalibrationRegionKind
+{
+    Gauge,
+    Region,
+    PartyInviteButton,
+    RespawnWindow,
+}
+
 internal enum RespawnHudProfile
 {
     Automatic,

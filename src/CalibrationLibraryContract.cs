@@ -254,15 +254,13 @@ internal interface ICalibrationLibraryClient
         CancellationToken cancellationToken);
 
     /// <summary>
-    /// This default returns a faulted task instead of throwing, so callers only see
-    /// NotSupportedException when they await the call.
+    /// Where automatic publishing is unavailable, CalibrationLibraryClient returns a faulted task
+    /// instead of throwing, so callers only see NotSupportedException when they await the call.
     /// </summary>
     Task<AutomaticCalibrationPublishResult> PublishAutomaticAsync(
         CalibrationLibrarySubmission submission,
         string accessToken,
-        CancellationToken cancellationToken)
-        => Task.FromException<AutomaticCalibrationPublishResult>(
-            new NotSupportedException("Automatic calibration publishing is unavailable."));
+        CancellationToken cancellationToken);
 }
 
 /// <summary>
