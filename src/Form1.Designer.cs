@@ -12,6 +12,9 @@ partial class Form1
     private FuturisticButton btnAddProfile = null!;
     private FuturisticButton btnRenameProfile = null!;
     private FuturisticButton btnDeleteProfile = null!;
+    private FuturisticGroupBox groupProcess = null!;
+    private ComboBox cboProcess = null!;
+    private FuturisticButton btnRefreshProcesses = null!;
     private NotifyIcon notifyIcon = null!;
     private ContextMenuStrip trayMenu = null!;
     private ToolStripMenuItem trayShowMenuItem = null!;
@@ -38,12 +41,16 @@ partial class Form1
         btnAddProfile = new FuturisticButton();
         btnRenameProfile = new FuturisticButton();
         btnDeleteProfile = new FuturisticButton();
+        groupProcess = new FuturisticGroupBox();
+        cboProcess = new ComboBox();
+        btnRefreshProcesses = new FuturisticButton();
         notifyIcon = new NotifyIcon(components);
         trayMenu = new ContextMenuStrip(components);
         trayShowMenuItem = new ToolStripMenuItem();
         trayExitMenuItem = new ToolStripMenuItem();
         groupsPanel.SuspendLayout();
         groupProfiles.SuspendLayout();
+        groupProcess.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -51,6 +58,7 @@ partial class Form1
         // 
         groupsPanel.AutoScroll = true;
         groupsPanel.Controls.Add(groupProfiles);
+        groupsPanel.Controls.Add(groupProcess);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -110,6 +118,33 @@ partial class Form1
         btnDeleteProfile.TabIndex = 4;
         btnDeleteProfile.Text = "Delete";
         // 
+        // groupProcess
+        // 
+        groupProcess.Controls.Add(cboProcess);
+        groupProcess.Controls.Add(btnRefreshProcesses);
+        groupProcess.Name = "groupProcess";
+        groupProcess.Size = new Size(360, 64);
+        groupProcess.TabIndex = 1;
+        groupProcess.TabStop = false;
+        groupProcess.Text = "Game process";
+        // 
+        // cboProcess
+        // 
+        cboProcess.BackColor = FuturisticPalette.SurfaceRaised;
+        cboProcess.ForeColor = FuturisticPalette.Text;
+        cboProcess.Location = new Point(12, 24);
+        cboProcess.Name = "cboProcess";
+        cboProcess.Size = new Size(236, 23);
+        cboProcess.TabIndex = 0;
+        // 
+        // btnRefreshProcesses
+        // 
+        btnRefreshProcesses.Location = new Point(256, 22);
+        btnRefreshProcesses.Name = "btnRefreshProcesses";
+        btnRefreshProcesses.Size = new Size(92, 28);
+        btnRefreshProcesses.TabIndex = 1;
+        btnRefreshProcesses.Text = "Refresh";
+        // 
         // notifyIcon
         // 
         notifyIcon.ContextMenuStrip = trayMenu;
@@ -147,6 +182,7 @@ partial class Form1
         Text = "Game Auto";
         groupProfiles.ResumeLayout(false);
         groupProfiles.PerformLayout();
+        groupProcess.ResumeLayout(false);
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

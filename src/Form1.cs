@@ -23,6 +23,7 @@ internal sealed partial class Form1 : Form
         btnDeleteProfile.Click += (_, _) => DeleteProfile();
         FormClosed += (_, _) => notifyIcon.Visible = false;
         LoadProfiles();
+        InitializeProcessPicker();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()

@@ -22,7 +22,12 @@ internal enum AutomationInputPriority
 {
     Survival,
     Utility,
-    Skill
+    Skill,
+    Respawn,
+    Combat,
+    Cleanup,
+    Emergency,
+    Potion
 }
 
 /// <summary>
