@@ -17,6 +17,9 @@ partial class Form1
     private FuturisticButton btnActivate = null!;
     private LinkLabel lnkGetActivationCode = null!;
     private Label lblActivationStatus = null!;
+    private FuturisticGroupBox groupProcess = null!;
+    private ComboBox cboProcess = null!;
+    private FuturisticButton btnRefreshProcesses = null!;
     private NotifyIcon notifyIcon = null!;
     private ContextMenuStrip trayMenu = null!;
     private ToolStripMenuItem trayShowMenuItem = null!;
@@ -119,6 +122,9 @@ partial class Form1
         btnActivate = new FuturisticButton();
         lnkGetActivationCode = new LinkLabel();
         lblActivationStatus = new Label();
+        groupProcess = new FuturisticGroupBox();
+        cboProcess = new ComboBox();
+        btnRefreshProcesses = new FuturisticButton();
         notifyIcon = new NotifyIcon(components);
         trayMenu = new ContextMenuStrip(components);
         trayShowMenuItem = new ToolStripMenuItem();
@@ -202,6 +208,7 @@ partial class Form1
         groupRespawn.SuspendLayout();
         groupSave.SuspendLayout();
         groupActivation.SuspendLayout();
+        groupProcess.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -215,6 +222,7 @@ partial class Form1
         groupsPanel.Controls.Add(groupRespawn);
         groupsPanel.Controls.Add(groupSave);
         groupsPanel.Controls.Add(groupActivation);
+        groupsPanel.Controls.Add(groupProcess);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -930,6 +938,32 @@ partial class Form1
         lblActivationStatus.Name = "lblActivationStatus";
         lblActivationStatus.Size = new Size(336, 88);
         lblActivationStatus.TabIndex = 3;
+        // groupProcess
+        // 
+        groupProcess.Controls.Add(cboProcess);
+        groupProcess.Controls.Add(btnRefreshProcesses);
+        groupProcess.Name = "groupProcess";
+        groupProcess.Size = new Size(360, 64);
+        groupProcess.TabIndex = 1;
+        groupProcess.TabStop = false;
+        groupProcess.Text = "Game process";
+        // 
+        // cboProcess
+        // 
+        cboProcess.BackColor = FuturisticPalette.SurfaceRaised;
+        cboProcess.ForeColor = FuturisticPalette.Text;
+        cboProcess.Location = new Point(12, 24);
+        cboProcess.Name = "cboProcess";
+        cboProcess.Size = new Size(236, 23);
+        cboProcess.TabIndex = 0;
+        // 
+        // btnRefreshProcesses
+        // 
+        btnRefreshProcesses.Location = new Point(256, 22);
+        btnRefreshProcesses.Name = "btnRefreshProcesses";
+        btnRefreshProcesses.Size = new Size(92, 28);
+        btnRefreshProcesses.TabIndex = 1;
+        btnRefreshProcesses.Text = "Refresh";
         // 
         // notifyIcon
         // 
@@ -980,6 +1014,7 @@ partial class Form1
         groupSave.PerformLayout();
         groupActivation.ResumeLayout(false);
         groupActivation.PerformLayout();
+        groupProcess.ResumeLayout(false);
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

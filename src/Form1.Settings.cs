@@ -56,9 +56,6 @@ internal sealed partial class Form1
         }
     }
 
-    // joined to the process picker when it is merged
-    private string GetSelectedProcessText() => string.Empty;
-
     private void InitializeSettings()
     {
         var skill = AutoSkillRotationConfig.Load();
@@ -113,7 +110,7 @@ internal sealed partial class Form1
 
     private void SaveSettings()
     {
-        var process = GetSelectedProcessText().Trim();
+        var process = SelectedProcessText;
         var combatMode = (CombatMode)cboCombatMode.SelectedItem!;
         var attackInput = (AttackInputMode)cboAttackInput.SelectedItem!;
         var policy = (EqualPriorityPolicy)cboEqualPriority.SelectedItem!;

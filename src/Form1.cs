@@ -25,6 +25,7 @@ internal sealed partial class Form1 : Form
         FormClosed += (_, _) => notifyIcon.Visible = false;
         LoadProfiles();
         InitializeSettings();
+        InitializeProcessPicker();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
