@@ -576,7 +576,7 @@ internal sealed class AutoSkillService : IDisposable
                         awareness = ReadCombatAwarenessSafely(
                             combatAwarenessConfig,
                             autoPotionConfig.Enabled,
-                            currentFrame: null,
+                            frame: null,
                             observationTime);
                     }
 
@@ -736,9 +736,9 @@ internal sealed class AutoSkillService : IDisposable
 
                     // Respawn is attempted once a death has been handled. It is not attempted
                     // during the respawn buff pass unless the workflow's buff reason is
-                    // CombatEntry.
+                    // Startup.
                     if ((!respawnBuffWindowActive ||
-                         workflow.BuffReason == CombatBuffReason.CombatEntry) &&
+                         workflow.BuffReason == CombatBuffReason.Startup) &&
                         ShouldCheckAutoRespawn(autoRespawnConfig, combatAwarenessConfig,
                             awareness, wasPlayerDead, observationTime) &&
                         TryUseAutoRespawnSafely(
@@ -1324,7 +1324,7 @@ internal sealed class AutoSkillService : IDisposable
                         awareness, autoRespawnConfig.DeathHpThresholdPercent,
                         respawnWindowVisible) != true &&
                     (!respawnBuffWindowActive ||
-                     workflow.BuffReason == CombatBuffReason.CombatEntry))
+                     workflow.BuffReason == CombatBuffReason.Startup))
                 {
                     shouldAcquireTarget = skillConfig.HasActiveAttackAction;
                     pendingTargetCheckAt = null;
@@ -1340,7 +1340,7 @@ internal sealed class AutoSkillService : IDisposable
                 // Holds combat while a clicked respawn waits for recovery, or while the workflow
                 // reports a respawn or return state.
                 if (automatedRespawnRebuffPending ||
-                    workflow.State is CombatWorkflowState.RespawnWaiting or
+                    workflow.State is CombatWorkflowState.AwaitingRespawn or
                         CombatWorkflowState.ReturningToSpot)
                 {
                     nextCombatAction = observationTime.AddMilliseconds(
@@ -1798,7 +1798,7 @@ internal sealed class AutoSkillService : IDisposable
                     awareness = ReadCombatAwarenessSafely(
                         combatAwarenessConfig,
                         autoPotionConfig.Enabled,
-                        currentFrame: null,
+                        frame: null,
                         refreshedAt);
                 }
 
@@ -2209,7 +2209,7 @@ internal sealed class AutoSkillService : IDisposable
             AutomationInputKind.ClickLeft,
             priority,
             requestedAt,
-            screenPoint: screenPoint), out failureReason);
+            ScreenPoint: screenPoint), out failureReason);
     }
 
     /// <summary>
@@ -3959,10 +3959,10 @@ internal sealed class AutoSkillService : IDisposable
             return lastUses;
         }
 
-        foreach (var pair in serialized.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var pair in serialized.Split(';').Select(p => p.Trim()).Where(p => p != ""))
         {
             // Splits only on the first '=', so the remainder is taken whole as the timestamp text.
-            var parts = pair.Split('=', 2, StringSplitOptions.TrimEntries);
+            var parts = pair.Split(['='], 2).Select(p => p.Trim()).ToArray();
             if (parts.Length == 2 &&
                 !string.IsNullOrWhiteSpace(parts[0]) &&
                 long.TryParse(parts[1], System.Globalization.NumberStyles.Integer,

@@ -88,13 +88,13 @@ internal static class CombatAwarenessReader
             && playerHpPercent.Value <= scaled.EmergencyHpThresholdPercent;
 
         return new CombatAwarenessSnapshot(
-            Available: true,
-            TargetIsAliveObservation: targetIsAliveObservation,
-            PlayerIsAliveObservation: playerIsAliveObservation,
+            IsAvailable: true,
+            HasTarget: targetIsAliveObservation,
+            IsPlayerAlive: playerIsAliveObservation,
             PlayerHpPercent: playerHpPercent,
             TargetHpPercent: targetHpPercent,
-            EmergencyTriggered: emergencyTriggered,
-            FailureReason: string.Empty)
+            EmergencyActive: emergencyTriggered,
+            Message: string.Empty)
         {
             PlayerMpPercent = playerMpPercent,
             PlayerSpPercent = playerSpPercent,

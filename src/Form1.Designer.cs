@@ -24,6 +24,10 @@ partial class Form1
     private ContextMenuStrip trayMenu = null!;
     private ToolStripMenuItem trayShowMenuItem = null!;
     private ToolStripMenuItem trayExitMenuItem = null!;
+    private ToolStripMenuItem trayStartStopMenuItem = null!;
+    private FuturisticGroupBox groupRun = null!;
+    private FuturisticButton btnStartStop = null!;
+    private Label lblRunStatus = null!;
     private FuturisticGroupBox groupSkills = null!;
     private Label lblCombatMode = null!;
     private FuturisticComboBox cboCombatMode = null!;
@@ -129,6 +133,10 @@ partial class Form1
         trayMenu = new ContextMenuStrip(components);
         trayShowMenuItem = new ToolStripMenuItem();
         trayExitMenuItem = new ToolStripMenuItem();
+        trayStartStopMenuItem = new ToolStripMenuItem();
+        groupRun = new FuturisticGroupBox();
+        btnStartStop = new FuturisticButton();
+        lblRunStatus = new Label();
         groupSkills = new FuturisticGroupBox();
         lblCombatMode = new Label();
         cboCombatMode = new FuturisticComboBox();
@@ -209,6 +217,7 @@ partial class Form1
         groupSave.SuspendLayout();
         groupActivation.SuspendLayout();
         groupProcess.SuspendLayout();
+        groupRun.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -223,6 +232,7 @@ partial class Form1
         groupsPanel.Controls.Add(groupSave);
         groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Controls.Add(groupProcess);
+        groupsPanel.Controls.Add(groupRun);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -965,6 +975,33 @@ partial class Form1
         btnRefreshProcesses.TabIndex = 1;
         btnRefreshProcesses.Text = "Refresh";
         // 
+        // groupRun
+        // 
+        groupRun.Controls.Add(btnStartStop);
+        groupRun.Controls.Add(lblRunStatus);
+        groupRun.Name = "groupRun";
+        groupRun.Size = new Size(360, 120);
+        groupRun.TabIndex = 2;
+        groupRun.TabStop = false;
+        groupRun.Text = "Run";
+        // 
+        // btnStartStop
+        // 
+        btnStartStop.BackColor = FuturisticPalette.AccentDark;
+        btnStartStop.FlatAppearance.BorderColor = FuturisticPalette.Accent;
+        btnStartStop.Location = new Point(12, 24);
+        btnStartStop.Name = "btnStartStop";
+        btnStartStop.Size = new Size(336, 32);
+        btnStartStop.TabIndex = 0;
+        btnStartStop.Text = "Start";
+        // 
+        // lblRunStatus
+        // 
+        lblRunStatus.Location = new Point(12, 62);
+        lblRunStatus.Name = "lblRunStatus";
+        lblRunStatus.Size = new Size(336, 50);
+        lblRunStatus.TabIndex = 1;
+        // 
         // notifyIcon
         // 
         notifyIcon.ContextMenuStrip = trayMenu;
@@ -974,13 +1011,18 @@ partial class Form1
         // 
         // trayMenu
         // 
-        trayMenu.Items.AddRange(new ToolStripItem[] { trayShowMenuItem, trayExitMenuItem });
+        trayMenu.Items.AddRange(new ToolStripItem[] { trayStartStopMenuItem, trayShowMenuItem, trayExitMenuItem });
         trayMenu.Name = "trayMenu";
         // 
         // trayShowMenuItem
         // 
         trayShowMenuItem.Name = "trayShowMenuItem";
         trayShowMenuItem.Text = "Show";
+        // 
+        // trayStartStopMenuItem
+        // 
+        trayStartStopMenuItem.Name = "trayStartStopMenuItem";
+        trayStartStopMenuItem.Text = "Start";
         // 
         // trayExitMenuItem
         // 
@@ -1015,6 +1057,7 @@ partial class Form1
         groupActivation.ResumeLayout(false);
         groupActivation.PerformLayout();
         groupProcess.ResumeLayout(false);
+        groupRun.ResumeLayout(false);
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

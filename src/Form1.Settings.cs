@@ -108,7 +108,7 @@ internal sealed partial class Form1
         btnSaveSettings.Click += (_, _) => SaveSettings();
     }
 
-    private void SaveSettings()
+    private bool SaveSettings()
     {
         var process = SelectedProcessText;
         var combatMode = (CombatMode)cboCombatMode.SelectedItem!;
@@ -123,7 +123,7 @@ internal sealed partial class Form1
                 out _, out var error))
         {
             ShowSettingsStatus(error, FuturisticPalette.Danger);
-            return;
+            return false;
         }
 
         AutoSkillRotationConfig.SaveUiSettingsWithRuleMetadata(
@@ -165,6 +165,7 @@ internal sealed partial class Form1
         });
         AutomationHotkeyConfig.Save((Keys)cboHotkey.SelectedItem!);
         ShowSettingsStatus("Saved to the active profile.", FuturisticPalette.Success);
+        return true;
     }
 
     private void ShowSettingsStatus(string message, Color color)

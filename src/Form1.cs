@@ -26,10 +26,16 @@ internal sealed partial class Form1 : Form
         LoadProfiles();
         InitializeSettings();
         InitializeProcessPicker();
+        InitializeRun();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
     {
+        if (ShowLiveRunWindow())
+        {
+            return;
+        }
+
         Show();
         if (WindowState == FormWindowState.Minimized)
         {

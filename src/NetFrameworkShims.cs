@@ -43,3 +43,74 @@ internal static class TextBoxPlaceholderShim
 
     private sealed class PlaceholderLabel : Label;
 }
+
+/// <summary>
+/// .NET 8's PeriodicTimer over a TimeProvider (Microsoft.Bcl.TimeProvider has only the provider).
+/// Ticks that pass while nobody waits count as one, as in .NET. A waiter is released on the
+/// thread that fires the tick, so a test clock that fires ticks itself steps the loop in turn.
+/// </summary>
+internal sealed class PeriodicTimer : IDisposable
+{
+    private readonly object _sync = new();
+    private readonly ITimer _timer;
+    private TaskCompletionSource<bool>? _waiter;
+    private bool _tickPending;
+    private bool _disposed;
+
+    public PeriodicTimer(TimeSpan period, TimeProvider timeProvider)
+    {
+        _timer = timeProvider.CreateTimer(_ => Tick(), null, period, period);
+    }
+
+    public async ValueTask<bool> WaitForNextTickAsync(CancellationToken cancellationToken = default)
+    {
+        TaskCompletionSource<bool> waiter;
+        lock (_sync)
+        {
+            if (_disposed)
+            {
+                return false;
+            }
+
+            if (_tickPending)
+            {
+                _tickPending = false;
+                return true;
+            }
+
+            waiter = _waiter = new TaskCompletionSource<bool>();
+        }
+
+        using (cancellationToken.Register(() => waiter.TrySetCanceled(cancellationToken)))
+        {
+            return await waiter.Task.ConfigureAwait(false);
+        }
+    }
+
+    public void Dispose()
+    {
+        TaskCompletionSource<bool>? waiter;
+        lock (_sync)
+        {
+            _disposed = true;
+            waiter = _waiter;
+            _waiter = null;
+        }
+
+        _timer.Dispose();
+        waiter?.TrySetResult(false);
+    }
+
+    private void Tick()
+    {
+        TaskCompletionSource<bool>? waiter;
+        lock (_sync)
+        {
+            waiter = _waiter;
+            _waiter = null;
+            _tickPending = waiter is null;
+        }
+
+        waiter?.TrySetResult(true);
+    }
+}

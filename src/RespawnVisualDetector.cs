@@ -173,7 +173,7 @@ internal static class RespawnVisualDetector
     /// </summary>
     private static IReadOnlyList<RespawnHudProfile> GetProfiles(RespawnVisualDetectionConfig config)
     {
-        if (config.Profile != RespawnHudProfile.Auto)
+        if (config.Profile != RespawnHudProfile.Automatic)
         {
             return [config.Profile];
         }
