@@ -96,6 +96,17 @@ internal enum SharedCalibrationRegionKind
     RespawnWindow,
 }
 
+/// <summary>The edges of a calibration box that a drag moves; none moves the whole box.</summary>
+[Flags]
+internal enum CalibrationResizeEdges
+{
+    None = 0,
+    Left = 1,
+    Right = 2,
+    Top = 4,
+    Bottom = 8,
+}
+
 internal enum RespawnHudProfile
 {
     Automatic,

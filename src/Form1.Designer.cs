@@ -28,6 +28,9 @@ partial class Form1
     private FuturisticGroupBox groupRun = null!;
     private FuturisticButton btnStartStop = null!;
     private Label lblRunStatus = null!;
+    private FuturisticGroupBox groupCalibration = null!;
+    private FuturisticButton btnCalibrate = null!;
+    private Label lblCalibrationStatus = null!;
     private FuturisticGroupBox groupSkills = null!;
     private Label lblCombatMode = null!;
     private FuturisticComboBox cboCombatMode = null!;
@@ -137,6 +140,9 @@ partial class Form1
         groupRun = new FuturisticGroupBox();
         btnStartStop = new FuturisticButton();
         lblRunStatus = new Label();
+        groupCalibration = new FuturisticGroupBox();
+        btnCalibrate = new FuturisticButton();
+        lblCalibrationStatus = new Label();
         groupSkills = new FuturisticGroupBox();
         lblCombatMode = new Label();
         cboCombatMode = new FuturisticComboBox();
@@ -218,6 +224,7 @@ partial class Form1
         groupActivation.SuspendLayout();
         groupProcess.SuspendLayout();
         groupRun.SuspendLayout();
+        groupCalibration.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -233,6 +240,7 @@ partial class Form1
         groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Controls.Add(groupProcess);
         groupsPanel.Controls.Add(groupRun);
+        groupsPanel.Controls.Add(groupCalibration);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -1002,6 +1010,31 @@ partial class Form1
         lblRunStatus.Size = new Size(336, 50);
         lblRunStatus.TabIndex = 1;
         // 
+        // groupCalibration
+        // 
+        groupCalibration.Controls.Add(btnCalibrate);
+        groupCalibration.Controls.Add(lblCalibrationStatus);
+        groupCalibration.Name = "groupCalibration";
+        groupCalibration.Size = new Size(360, 104);
+        groupCalibration.TabIndex = 3;
+        groupCalibration.TabStop = false;
+        groupCalibration.Text = "Calibration";
+        // 
+        // btnCalibrate
+        // 
+        btnCalibrate.Location = new Point(12, 24);
+        btnCalibrate.Name = "btnCalibrate";
+        btnCalibrate.Size = new Size(336, 32);
+        btnCalibrate.TabIndex = 0;
+        btnCalibrate.Text = "Calibrate";
+        // 
+        // lblCalibrationStatus
+        // 
+        lblCalibrationStatus.Location = new Point(12, 62);
+        lblCalibrationStatus.Name = "lblCalibrationStatus";
+        lblCalibrationStatus.Size = new Size(336, 36);
+        lblCalibrationStatus.TabIndex = 1;
+        // 
         // notifyIcon
         // 
         notifyIcon.ContextMenuStrip = trayMenu;
@@ -1058,6 +1091,7 @@ partial class Form1
         groupActivation.PerformLayout();
         groupProcess.ResumeLayout(false);
         groupRun.ResumeLayout(false);
+        groupCalibration.ResumeLayout(false);
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

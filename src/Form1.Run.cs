@@ -56,6 +56,7 @@ internal sealed partial class Form1
             return;
         }
 
+        PrepareRunCalibration(process);
         var skill = AutoSkillRotationConfig.Load();
         var potion = AutoPotionConfig.Load();
         var respawn = AutoRespawnConfig.Load();
@@ -81,6 +82,7 @@ internal sealed partial class Form1
     internal void StopRun()
     {
         _automationService.Stop();
+        RecordRunExit();
         EndRunInUi();
     }
 

@@ -27,6 +27,7 @@ internal sealed partial class Form1 : Form
         InitializeSettings();
         InitializeProcessPicker();
         InitializeRun();
+        InitializeCalibration();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()

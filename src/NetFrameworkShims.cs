@@ -13,6 +13,15 @@ internal static class ApplicationConfiguration
     }
 }
 
+/// <summary>.NET 7's decimal.Clamp, over Math.Clamp.</summary>
+internal static class DecimalClampShim
+{
+    extension(decimal)
+    {
+        public static decimal Clamp(decimal value, decimal min, decimal max) => Math.Clamp(value, min, max);
+    }
+}
+
 /// <summary>
 /// net48's TextBox has no PlaceholderText; a muted label inside the box shows the hint while the
 /// box is empty and unfocused, as the modern property does.

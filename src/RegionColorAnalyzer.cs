@@ -143,9 +143,9 @@ internal static class RegionColorAnalyzer
             return new RegionColorAnalysisResult(
                 Success: false,
                 DetectedColor: detectedColor,
-                ColorTolerancePercent: tolerance,
+                SuggestedTolerancePercent: tolerance,
                 ConfidencePercent: confidence,
-                DominantSampleCount: supportingSamples.Count,
+                SupportingPixelCount: supportingSamples.Count,
                 Message: "The selected area contains several competing colors. Tighten the region and try again.");
         }
 
@@ -153,9 +153,9 @@ internal static class RegionColorAnalyzer
         return new RegionColorAnalysisResult(
             Success: true,
             DetectedColor: detectedColor,
-            ColorTolerancePercent: tolerance,
+            SuggestedTolerancePercent: tolerance,
             ConfidencePercent: confidence,
-            DominantSampleCount: supportingSamples.Count,
+            SupportingPixelCount: supportingSamples.Count,
             Message: $"Detected {hex} with {tolerance}% tolerance ({confidence}% confidence).");
     }
 
