@@ -104,8 +104,15 @@ internal sealed partial class Form1
     /// <summary>During a run the live window stands for Game Auto; false when there is none.</summary>
     private bool ShowLiveRunWindow()
     {
-        _liveRunForm?.Show();
-        return _liveRunForm is not null;
+        if (_liveRunForm is null)
+        {
+            return false;
+        }
+
+        // Minimizing sent it to the tray; it comes back as it was.
+        _liveRunForm.WindowState = FormWindowState.Normal;
+        _liveRunForm.Show();
+        return true;
     }
 
     private void OnRunStatus(string status)
