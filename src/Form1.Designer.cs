@@ -95,6 +95,13 @@ partial class Form1
     private FuturisticComboBox cboHotkey = null!;
     private FuturisticButton btnSaveSettings = null!;
     private Label lblSettingsStatus = null!;
+    private FuturisticGroupBox groupScheduledExit = null!;
+    private CheckBox chkScheduledExit = null!;
+    private DateTimePicker dtpExitTime = null!;
+    private CheckBox chkShutdownPc = null!;
+    private Label lblScheduledExitStatus = null!;
+    private System.Windows.Forms.Timer scheduleTimer = null!;
+    private System.Windows.Forms.Timer hotkeyTimer = null!;
 
     protected override void Dispose(bool disposing)
     {
@@ -200,6 +207,13 @@ partial class Form1
         cboHotkey = new FuturisticComboBox();
         btnSaveSettings = new FuturisticButton();
         lblSettingsStatus = new Label();
+        groupScheduledExit = new FuturisticGroupBox();
+        chkScheduledExit = new CheckBox();
+        dtpExitTime = new DateTimePicker();
+        chkShutdownPc = new CheckBox();
+        lblScheduledExitStatus = new Label();
+        scheduleTimer = new System.Windows.Forms.Timer(components);
+        hotkeyTimer = new System.Windows.Forms.Timer(components);
         groupsPanel.SuspendLayout();
         groupProfiles.SuspendLayout();
         groupSkills.SuspendLayout();
@@ -209,6 +223,7 @@ partial class Form1
         groupSave.SuspendLayout();
         groupActivation.SuspendLayout();
         groupProcess.SuspendLayout();
+        groupScheduledExit.SuspendLayout();
         trayMenu.SuspendLayout();
         SuspendLayout();
         // 
@@ -223,6 +238,7 @@ partial class Form1
         groupsPanel.Controls.Add(groupSave);
         groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Controls.Add(groupProcess);
+        groupsPanel.Controls.Add(groupScheduledExit);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
@@ -965,6 +981,57 @@ partial class Form1
         btnRefreshProcesses.TabIndex = 1;
         btnRefreshProcesses.Text = "Refresh";
         // 
+        // groupScheduledExit
+        // 
+        groupScheduledExit.Controls.Add(chkScheduledExit);
+        groupScheduledExit.Controls.Add(dtpExitTime);
+        groupScheduledExit.Controls.Add(chkShutdownPc);
+        groupScheduledExit.Controls.Add(lblScheduledExitStatus);
+        groupScheduledExit.Name = "groupScheduledExit";
+        groupScheduledExit.Size = new Size(360, 116);
+        groupScheduledExit.TabIndex = 1;
+        groupScheduledExit.TabStop = false;
+        groupScheduledExit.Text = "Scheduled exit";
+        // 
+        // chkScheduledExit
+        // 
+        chkScheduledExit.AutoSize = true;
+        chkScheduledExit.Location = new Point(12, 26);
+        chkScheduledExit.Name = "chkScheduledExit";
+        chkScheduledExit.TabIndex = 0;
+        chkScheduledExit.Text = "Close the game at";
+        // 
+        // dtpExitTime
+        // 
+        dtpExitTime.CustomFormat = "yyyy-MM-dd HH:mm";
+        dtpExitTime.Format = DateTimePickerFormat.Custom;
+        dtpExitTime.Location = new Point(160, 24);
+        dtpExitTime.Name = "dtpExitTime";
+        dtpExitTime.Size = new Size(188, 23);
+        dtpExitTime.TabIndex = 1;
+        // 
+        // chkShutdownPc
+        // 
+        chkShutdownPc.AutoSize = true;
+        chkShutdownPc.Location = new Point(12, 56);
+        chkShutdownPc.Name = "chkShutdownPc";
+        chkShutdownPc.TabIndex = 2;
+        chkShutdownPc.Text = "Then shut down the computer";
+        // 
+        // lblScheduledExitStatus
+        // 
+        lblScheduledExitStatus.Location = new Point(12, 84);
+        lblScheduledExitStatus.Name = "lblScheduledExitStatus";
+        lblScheduledExitStatus.Size = new Size(336, 24);
+        // 
+        // scheduleTimer
+        // 
+        scheduleTimer.Interval = 1000;
+        // 
+        // hotkeyTimer
+        // 
+        hotkeyTimer.Interval = 50;
+        // 
         // notifyIcon
         // 
         notifyIcon.ContextMenuStrip = trayMenu;
@@ -1015,6 +1082,8 @@ partial class Form1
         groupActivation.ResumeLayout(false);
         groupActivation.PerformLayout();
         groupProcess.ResumeLayout(false);
+        groupScheduledExit.ResumeLayout(false);
+        groupScheduledExit.PerformLayout();
         groupsPanel.ResumeLayout(false);
         trayMenu.ResumeLayout(false);
         ResumeLayout(false);

@@ -26,6 +26,8 @@ internal sealed partial class Form1 : Form
         LoadProfiles();
         InitializeSettings();
         InitializeProcessPicker();
+        InitializeScheduledExit();
+        InitializeHotkey();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
