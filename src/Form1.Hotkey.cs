@@ -21,16 +21,9 @@ internal sealed partial class Form1
         var isDown = cboHotkey.SelectedItem is Keys key && (User32.GetAsyncKeyState((int)key) & 0x8000) != 0;
         if (isDown && !_hotkeyWasDown)
         {
-            ToggleRunFromHotkey();
+            ToggleRun();
         }
 
         _hotkeyWasDown = isDown;
-    }
-
-    // Placeholder until step 6's start/stop path is merged: the lead joins it to step 6's one start
-    // path (which refuses while the session is not activated) or its stop.
-    private void ToggleRunFromHotkey()
-    {
-        // Step 6: start the run if none is running, else stop it.
     }
 }

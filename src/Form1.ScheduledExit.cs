@@ -47,7 +47,11 @@ internal sealed partial class Form1
         // Turned off before anything else: a saved schedule still on with its time past would fire
         // again at the next start, and after a shutdown that start is the next boot.
         chkScheduledExit.Checked = false;
-        StopRunForScheduledExit();
+        if (IsRunActive)
+        {
+            StopRun();
+        }
+
         var closed = await ScheduledExitExecutor.CloseTargetAsync(ProcessSelection.Parse(SelectedProcessText));
         lblScheduledExitStatus.Text = closed
             ? $"Closed the game at {DateTime.Now:HH:mm}."
@@ -56,11 +60,5 @@ internal sealed partial class Form1
         {
             ScheduledExitExecutor.ShutdownComputer();
         }
-    }
-
-    // Placeholder until step 6's start/stop path is merged: the lead joins it to step 6's stop.
-    private void StopRunForScheduledExit()
-    {
-        // Step 6: stop the run, if one is running.
     }
 }

@@ -26,12 +26,18 @@ internal sealed partial class Form1 : Form
         LoadProfiles();
         InitializeSettings();
         InitializeProcessPicker();
+        InitializeRun();
         InitializeScheduledExit();
         InitializeHotkey();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
     {
+        if (ShowLiveRunWindow())
+        {
+            return;
+        }
+
         Show();
         if (WindowState == FormWindowState.Minimized)
         {
