@@ -102,6 +102,13 @@ partial class Form1
     private FuturisticComboBox cboHotkey = null!;
     private FuturisticButton btnSaveSettings = null!;
     private Label lblSettingsStatus = null!;
+    private FuturisticGroupBox groupScheduledExit = null!;
+    private CheckBox chkScheduledExit = null!;
+    private DateTimePicker dtpExitTime = null!;
+    private CheckBox chkShutdownPc = null!;
+    private Label lblScheduledExitStatus = null!;
+    private System.Windows.Forms.Timer scheduleTimer = null!;
+    private System.Windows.Forms.Timer hotkeyTimer = null!;
 
     protected override void Dispose(bool disposing)
     {
@@ -214,6 +221,13 @@ partial class Form1
         cboHotkey = new FuturisticComboBox();
         btnSaveSettings = new FuturisticButton();
         lblSettingsStatus = new Label();
+        groupScheduledExit = new FuturisticGroupBox();
+        chkScheduledExit = new CheckBox();
+        dtpExitTime = new DateTimePicker();
+        chkShutdownPc = new CheckBox();
+        lblScheduledExitStatus = new Label();
+        scheduleTimer = new System.Windows.Forms.Timer(components);
+        hotkeyTimer = new System.Windows.Forms.Timer(components);
         groupsPanel.SuspendLayout();
         groupProfiles.SuspendLayout();
         groupSkills.SuspendLayout();
@@ -223,6 +237,7 @@ partial class Form1
         groupSave.SuspendLayout();
         groupActivation.SuspendLayout();
         groupProcess.SuspendLayout();
+        groupScheduledExit.SuspendLayout();
         groupRun.SuspendLayout();
         groupCalibration.SuspendLayout();
         trayMenu.SuspendLayout();
@@ -239,6 +254,7 @@ partial class Form1
         groupsPanel.Controls.Add(groupSave);
         groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Controls.Add(groupProcess);
+        groupsPanel.Controls.Add(groupScheduledExit);
         groupsPanel.Controls.Add(groupRun);
         groupsPanel.Controls.Add(groupCalibration);
         groupsPanel.Dock = DockStyle.Fill;
@@ -983,6 +999,56 @@ partial class Form1
         btnRefreshProcesses.TabIndex = 1;
         btnRefreshProcesses.Text = "Refresh";
         // 
+        // groupScheduledExit
+        // 
+        groupScheduledExit.Controls.Add(chkScheduledExit);
+        groupScheduledExit.Controls.Add(dtpExitTime);
+        groupScheduledExit.Controls.Add(chkShutdownPc);
+        groupScheduledExit.Controls.Add(lblScheduledExitStatus);
+        groupScheduledExit.Name = "groupScheduledExit";
+        groupScheduledExit.Size = new Size(360, 116);
+        groupScheduledExit.TabIndex = 1;
+        groupScheduledExit.TabStop = false;
+        groupScheduledExit.Text = "Scheduled exit";
+        // 
+        // chkScheduledExit
+        // 
+        chkScheduledExit.AutoSize = true;
+        chkScheduledExit.Location = new Point(12, 26);
+        chkScheduledExit.Name = "chkScheduledExit";
+        chkScheduledExit.TabIndex = 0;
+        chkScheduledExit.Text = "Close the game at";
+        // 
+        // dtpExitTime
+        // 
+        dtpExitTime.CustomFormat = "yyyy-MM-dd HH:mm";
+        dtpExitTime.Format = DateTimePickerFormat.Custom;
+        dtpExitTime.Location = new Point(160, 24);
+        dtpExitTime.Name = "dtpExitTime";
+        dtpExitTime.Size = new Size(188, 23);
+        dtpExitTime.TabIndex = 1;
+        // 
+        // chkShutdownPc
+        // 
+        chkShutdownPc.AutoSize = true;
+        chkShutdownPc.Location = new Point(12, 56);
+        chkShutdownPc.Name = "chkShutdownPc";
+        chkShutdownPc.TabIndex = 2;
+        chkShutdownPc.Text = "Then shut down the computer";
+        // 
+        // lblScheduledExitStatus
+        // 
+        lblScheduledExitStatus.Location = new Point(12, 84);
+        lblScheduledExitStatus.Name = "lblScheduledExitStatus";
+        lblScheduledExitStatus.Size = new Size(336, 24);
+        // 
+        // scheduleTimer
+        // 
+        scheduleTimer.Interval = 1000;
+        // 
+        // hotkeyTimer
+        // 
+        hotkeyTimer.Interval = 50;
         // groupRun
         // 
         groupRun.Controls.Add(btnStartStop);
@@ -1090,6 +1156,8 @@ partial class Form1
         groupActivation.ResumeLayout(false);
         groupActivation.PerformLayout();
         groupProcess.ResumeLayout(false);
+        groupScheduledExit.ResumeLayout(false);
+        groupScheduledExit.PerformLayout();
         groupRun.ResumeLayout(false);
         groupCalibration.ResumeLayout(false);
         groupsPanel.ResumeLayout(false);

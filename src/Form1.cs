@@ -28,6 +28,8 @@ internal sealed partial class Form1 : Form
         InitializeProcessPicker();
         InitializeRun();
         InitializeCalibration();
+        InitializeScheduledExit();
+        InitializeHotkey();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
