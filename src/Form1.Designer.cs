@@ -20,6 +20,8 @@ partial class Form1
     private FuturisticGroupBox groupProcess = null!;
     private ComboBox cboProcess = null!;
     private FuturisticButton btnRefreshProcesses = null!;
+    private FuturisticButton btnReadCharacterName = null!;
+    private Label lblCharacterName = null!;
     private NotifyIcon notifyIcon = null!;
     private ContextMenuStrip trayMenu = null!;
     private ToolStripMenuItem trayShowMenuItem = null!;
@@ -125,6 +127,8 @@ partial class Form1
         groupProcess = new FuturisticGroupBox();
         cboProcess = new ComboBox();
         btnRefreshProcesses = new FuturisticButton();
+        btnReadCharacterName = new FuturisticButton();
+        lblCharacterName = new Label();
         notifyIcon = new NotifyIcon(components);
         trayMenu = new ContextMenuStrip(components);
         trayShowMenuItem = new ToolStripMenuItem();
@@ -942,8 +946,10 @@ partial class Form1
         // 
         groupProcess.Controls.Add(cboProcess);
         groupProcess.Controls.Add(btnRefreshProcesses);
+        groupProcess.Controls.Add(btnReadCharacterName);
+        groupProcess.Controls.Add(lblCharacterName);
         groupProcess.Name = "groupProcess";
-        groupProcess.Size = new Size(360, 64);
+        groupProcess.Size = new Size(360, 124);
         groupProcess.TabIndex = 1;
         groupProcess.TabStop = false;
         groupProcess.Text = "Game process";
@@ -964,6 +970,21 @@ partial class Form1
         btnRefreshProcesses.Size = new Size(92, 28);
         btnRefreshProcesses.TabIndex = 1;
         btnRefreshProcesses.Text = "Refresh";
+        // 
+        // btnReadCharacterName
+        // 
+        btnReadCharacterName.Location = new Point(12, 56);
+        btnReadCharacterName.Name = "btnReadCharacterName";
+        btnReadCharacterName.Size = new Size(92, 28);
+        btnReadCharacterName.TabIndex = 2;
+        btnReadCharacterName.Text = "Read name";
+        // 
+        // lblCharacterName
+        // 
+        lblCharacterName.Location = new Point(112, 56);
+        lblCharacterName.Name = "lblCharacterName";
+        lblCharacterName.Size = new Size(236, 60);
+        lblCharacterName.TabIndex = 3;
         // 
         // notifyIcon
         // 

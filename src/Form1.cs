@@ -26,6 +26,7 @@ internal sealed partial class Form1 : Form
         LoadProfiles();
         InitializeSettings();
         InitializeProcessPicker();
+        InitializeCharacterName();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()

@@ -259,7 +259,8 @@ internal sealed class GameForm : Form
     {
         Fill(g, bar, back);
         Fill(g, new Rectangle(bar.X, bar.Y, bar.Width * value / max, bar.Height), fill);
-        if (text) g.DrawString($"{value}/{max}", TextFont, Brushes.White, 130, bar.Y);
+        // Spaced around the slash: tesseract, the OCR stand-in, misreads digits run into it.
+        if (text) g.DrawString($"{value} / {max}", TextFont, Brushes.White, 130, bar.Y);
     }
 
     private static void Fill(Graphics g, Rectangle area, Color color)

@@ -1,11 +1,13 @@
 /*
  * Stands in for the WinRT OCR engine (Windows.Media.Ocr: OcrEngine, OcrResult, OcrLine); on Windows
- * the Windows SDK contracts take its place. Recognition runs Debian's `tesseract` on the image and
- * returns one line per non-blank line of its output.
+ * the Windows SDK contracts take its place. Recognition runs Debian's `tesseract` on the image,
+ * reduced first, and returns one line per non-blank line of its output.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
@@ -44,7 +46,11 @@ public sealed class OcrEngine
         var imagePath = Path.Combine(Path.GetTempPath(), $"ocr-{Guid.NewGuid():N}.png");
         try
         {
-            bitmap.Bitmap.Save(imagePath, ImageFormat.Png);
+            using (var smoothed = Smooth(bitmap.Bitmap))
+            {
+                smoothed.Save(imagePath, ImageFormat.Png);
+            }
+
             var startInfo = new ProcessStartInfo("tesseract", $"\"{imagePath}\" stdout")
             {
                 UseShellExecute = false,
@@ -67,6 +73,20 @@ public sealed class OcrEngine
         {
             File.Delete(imagePath);
         }
+    }
+
+    /// <summary>
+    /// The readers scale their crops up four- to sixfold with hard pixel steps, and on glyphs that
+    /// large tesseract's line recogniser doubles digits ("709/1000" came back as "7093/1000").
+    /// Reduced smoothly to a third, the text comes back near its on-screen size, which it reads well.
+    /// </summary>
+    private static Bitmap Smooth(Bitmap source)
+    {
+        var smoothed = new Bitmap(Math.Max(1, source.Width / 3), Math.Max(1, source.Height / 3), PixelFormat.Format32bppArgb);
+        using var graphics = System.Drawing.Graphics.FromImage(smoothed);
+        graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+        graphics.DrawImage(source, new Rectangle(0, 0, smoothed.Width, smoothed.Height));
+        return smoothed;
     }
 }
 
