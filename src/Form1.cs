@@ -30,6 +30,7 @@ internal sealed partial class Form1 : Form
         InitializeCalibration();
         InitializeScheduledExit();
         InitializeHotkey();
+        InitializeCharacterName();
     }
 
     internal void RestoreAfterSecondInstanceLaunch()
