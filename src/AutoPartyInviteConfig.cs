@@ -122,7 +122,7 @@ internal sealed record AutoPartyInviteConfig
     }
 
     private static void SaveRegion(string name, PartyInviteButtonRegion region) =>
-        AutoRespawnConfig.SaveRegion(Prefix + name, new(region.X, region.Y, region.Width, region.Height, region.Color, region.ColorTolerancePercent, region.Anchor));
+        CombatAwarenessConfig.SaveRegion(Prefix + name, new(region.X, region.Y, region.Width, region.Height, region.Color, region.ColorTolerancePercent, region.Anchor));
 }
 
 /// <summary>A calibrated invite region; its colour is what the reader matches inside it.</summary>

@@ -228,26 +228,10 @@ internal sealed record AutoRespawnConfig
         }
     }
 
-    /// <summary>The region key layout of CombatAwarenessConfig; AutoPartyInviteConfig stores its regions the same way.</summary>
-    internal static ScreenRegionConfig LoadRegion(string prefix) => new(
-        UserConfigurationStore.GetInt(prefix + ".X", 0),
-        UserConfigurationStore.GetInt(prefix + ".Y", 0),
-        Math.Max(1, UserConfigurationStore.GetInt(prefix + ".Width", 1)),
-        Math.Max(1, UserConfigurationStore.GetInt(prefix + ".Height", 1)),
-        UserConfigurationStore.GetString(prefix + ".Color", string.Empty),
-        Math.Clamp(UserConfigurationStore.GetInt(prefix + ".ColorTolerancePercent", 18), 1, 100),
-        ReadEnum(prefix + ".Anchor", ScreenRegionAnchor.Proportional));
+    /// <summary>Regions keep CombatAwarenessConfig's key layout; AutoPartyInviteConfig stores its regions the same way.</summary>
+    internal static ScreenRegionConfig LoadRegion(string prefix) => CombatAwarenessConfig.LoadRegion(prefix, ScreenRegionConfig.Empty);
 
-    internal static void SaveRegion(string prefix, ScreenRegionConfig region)
-    {
-        UserConfigurationStore.SetInt(prefix + ".X", region.X);
-        UserConfigurationStore.SetInt(prefix + ".Y", region.Y);
-        UserConfigurationStore.SetInt(prefix + ".Width", region.Width);
-        UserConfigurationStore.SetInt(prefix + ".Height", region.Height);
-        UserConfigurationStore.SetString(prefix + ".Color", region.Color);
-        UserConfigurationStore.SetInt(prefix + ".ColorTolerancePercent", region.ColorTolerancePercent);
-        UserConfigurationStore.SetString(prefix + ".Anchor", region.Anchor.ToString());
-    }
+    private static void SaveRegion(string prefix, ScreenRegionConfig region) => CombatAwarenessConfig.SaveRegion(prefix, region);
 
     /// <summary>Names only, in any case; numbers outside the enum fall back too.</summary>
     internal static T ReadEnum<T>(string name, T fallback) where T : struct, Enum =>

@@ -424,7 +424,7 @@ internal sealed class CombatAwarenessConfig
     /// Works the same way as LoadGauge, for the smaller set of region fields: size at least 1,
     /// tolerance 1 to 100, and a fallback for an unrecognized anchor.
     /// </summary>
-    private static ScreenRegionConfig LoadRegion(string prefix, ScreenRegionConfig defaultRegion)
+    internal static ScreenRegionConfig LoadRegion(string prefix, ScreenRegionConfig defaultRegion)
     {
         return new ScreenRegionConfig(
             UserConfigurationStore.GetInt(prefix + ".X", defaultRegion.X),
@@ -436,7 +436,7 @@ internal sealed class CombatAwarenessConfig
             LoadAnchor(prefix + ".Anchor", defaultRegion.Anchor));
     }
 
-    private static void SaveRegion(string prefix, ScreenRegionConfig region)
+    internal static void SaveRegion(string prefix, ScreenRegionConfig region)
     {
         UserConfigurationStore.SetInt(prefix + ".X", region.X);
         UserConfigurationStore.SetInt(prefix + ".Y", region.Y);

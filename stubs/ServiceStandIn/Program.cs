@@ -34,6 +34,8 @@ internal static class Program
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         // A body that does not bind should answer 400, whatever environment the host reports.
         builder.Services.Configure<RouteHandlerOptions>(options => options.ThrowOnBadRequest = false);
+        // The game's held link would otherwise keep a stop waiting for the default 30 s.
+        builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
         builder.WebHost.ConfigureKestrel(kestrel =>
         {
             // Kestrel answers 413 above the contract's payload limit before any handler runs.

@@ -2,7 +2,9 @@
  * table with owning process ids that the server-link probe reads. It reads
  * /proc/net/tcp or /proc/net/tcp6, finds each socket's owner by matching the
  * "socket:[inode]" links under /proc/<pid>/fd, and fills the Windows
- * MIB_TCPTABLE_OWNER_PID / MIB_TCP6TABLE_OWNER_PID layout. Built as
+ * MIB_TCPTABLE_OWNER_PID / MIB_TCP6TABLE_OWNER_PID layout. A connection a
+ * process holds to itself is left out: under Mono every program keeps such a
+ * loopback pair for its own wake-ups, which a Windows program does not. Built as
  * libiphlpapi.so so that Mono resolves [DllImport("iphlpapi.dll")] to it. */
 #include <dirent.h>
 #include <fcntl.h>
@@ -116,8 +118,17 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int32_t order, uint32_
 
     Row *rows;
     int n = read_rows(v6 ? "/proc/net/tcp6" : "/proc/net/tcp", v6 ? 4 : 1, &rows), kept = 0;
+    find_owners(rows, n);
+    char *self = calloc(n ? n : 1, 1);
     for (int i = 0; i < n; i++)
-        if (tableClass == TCP_TABLE_OWNER_PID_ALL || rows[i].state != MIB_TCP_STATE_LISTEN) rows[kept++] = rows[i];
+        for (int j = 0; j < n && self && !self[i]; j++)
+            self[i] = j != i && rows[i].pid && rows[j].pid == rows[i].pid
+                && rows[j].localPort == rows[i].remotePort && rows[j].remotePort == rows[i].localPort
+                && !memcmp(rows[j].local, rows[i].remote, 16) && !memcmp(rows[j].remote, rows[i].local, 16);
+    for (int i = 0; i < n; i++)
+        if (!(self && self[i]) && (tableClass == TCP_TABLE_OWNER_PID_ALL || rows[i].state != MIB_TCP_STATE_LISTEN))
+            rows[kept++] = rows[i];
+    free(self);
 
     size_t rowSize = v6 ? sizeof(MIB_TCP6ROW_OWNER_PID) : sizeof(MIB_TCPROW_OWNER_PID);
     uint32_t needed = (uint32_t)(sizeof(uint32_t) + rowSize * kept);
@@ -126,7 +137,6 @@ uint32_t GetExtendedTcpTable(void *table, uint32_t *size, int32_t order, uint32_
         *size = needed;
         return ERROR_INSUFFICIENT_BUFFER;
     }
-    find_owners(rows, kept);
 
     uint8_t *out = table;
     uint32_t count = (uint32_t)kept;
