@@ -255,12 +255,12 @@ partial class Form1
         groupsPanel.Controls.Add(groupPotions);
         groupsPanel.Controls.Add(groupAwareness);
         groupsPanel.Controls.Add(groupRespawn);
+        groupsPanel.Controls.Add(groupCalibration);
         groupsPanel.Controls.Add(groupSave);
         groupsPanel.Controls.Add(groupActivation);
         groupsPanel.Controls.Add(groupProcess);
         groupsPanel.Controls.Add(groupScheduledExit);
         groupsPanel.Controls.Add(groupRun);
-        groupsPanel.Controls.Add(groupCalibration);
         groupsPanel.Dock = DockStyle.Fill;
         groupsPanel.FlowDirection = FlowDirection.TopDown;
         groupsPanel.Name = "groupsPanel";
