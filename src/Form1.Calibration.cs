@@ -85,14 +85,17 @@ internal sealed partial class Form1
 
             // The form works in screenshot pixels, so that size becomes the calibration size; the
             // skill slots, which the form does not edit, are brought to that size with it.
-            CombatAwarenessConfig.SaveCalibration(
-                form.PlayerHpGauge, form.PlayerMpGauge, form.PlayerSpGauge, form.TargetHpGauge, form.PartyIndicator,
-                CombatAwarenessConfig.Load().ScaleToClient(size).SkillSlots, size, form.PartyMemberHpGauges, form.AttackButton);
-            AutoPartyInviteConfig.Save(AutoPartyInviteConfig.Load().WithCalibration(
-                form.PartyApproveButton, form.PartyDeclineButton, size, form.PartyInvitationPresence));
-            AutoRespawnConfig.Save(AutoRespawnConfig.Load().WithCalibration(
-                form.RespawnWindow, form.RespawnInPartyButton, form.LeaderButton, form.RespawnNotInPartyButton,
-                form.ReturnSpot, form.ReturnWaypoints, size, form.RespawnVisualDetection));
+            using (UserConfigurationStore.DeferWrites())
+            {
+                CombatAwarenessConfig.SaveCalibration(
+                    form.PlayerHpGauge, form.PlayerMpGauge, form.PlayerSpGauge, form.TargetHpGauge, form.PartyIndicator,
+                    CombatAwarenessConfig.Load().ScaleToClient(size).SkillSlots, size, form.PartyMemberHpGauges, form.AttackButton);
+                AutoPartyInviteConfig.Save(AutoPartyInviteConfig.Load().WithCalibration(
+                    form.PartyApproveButton, form.PartyDeclineButton, size, form.PartyInvitationPresence));
+                AutoRespawnConfig.Save(AutoRespawnConfig.Load().WithCalibration(
+                    form.RespawnWindow, form.RespawnInPartyButton, form.LeaderButton, form.RespawnNotInPartyButton,
+                    form.ReturnSpot, form.ReturnWaypoints, size, form.RespawnVisualDetection));
+            }
             // Copied regions bring another player's measurements, not this computer's evidence.
             _accuracyTracker.ResetRegions(form.CopiedRegionIds);
             SynchronizeAccuracyTracker(processName, size);

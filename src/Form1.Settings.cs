@@ -126,6 +126,8 @@ internal sealed partial class Form1
             return false;
         }
 
+        // Each typed write would otherwise save the whole profile document on its own.
+        using var deferredWrites = UserConfigurationStore.DeferWrites();
         AutoSkillRotationConfig.SaveUiSettingsWithRuleMetadata(
             txtAttackKey.Text, txtSkillRules.Text, txtSupportRules.Text, txtSkillCastDelays.Text,
             txtSupportCastDelays.Text, txtSkillPriorities.Text, txtSupportPriorities.Text, combatMode,

@@ -3,6 +3,8 @@
  * read and write the key directly. The typed getters read the active profile first, then the raw
  * value, then the default; the typed setters write the active profile only, so a read-only profile
  * document is never bypassed. Numbers use the invariant culture and booleans "True"/"False".
+ * Inside a DeferWrites scope the typed writes of this thread are collected and handed to the
+ * profile store as one save, since each save rewrites the whole profile document.
  */
 using System.Globalization;
 using Microsoft.Win32;
@@ -13,10 +15,14 @@ internal static class UserConfigurationStore
 {
     private const string KeyPath = @"Software\GameAuto";
 
+    [ThreadStatic]
+    private static Dictionary<string, string>? _deferredWrites;
+
     public static string GetString(string name, string defaultValue)
     {
         // A stored empty string is a value (a disabled potion key), not a missing one.
-        if (AutomationProfileStore.TryGetActiveSetting(name, out var value))
+        if (_deferredWrites?.TryGetValue(name, out var value) == true
+            || AutomationProfileStore.TryGetActiveSetting(name, out value))
         {
             return value;
         }
@@ -37,7 +43,24 @@ internal static class UserConfigurationStore
             ? value
             : defaultValue;
 
-    public static void SetString(string name, string value) => AutomationProfileStore.SetActiveSetting(name, value);
+    public static void SetString(string name, string value)
+    {
+        if (_deferredWrites is not null)
+        {
+            _deferredWrites[name] = value;
+        }
+        else
+        {
+            AutomationProfileStore.SetActiveSetting(name, value);
+        }
+    }
+
+    /// <summary>Until the scope ends, this thread's typed writes are saved together.</summary>
+    public static IDisposable DeferWrites()
+    {
+        _deferredWrites = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        return new DeferredWrites();
+    }
 
     public static void SetBool(string name, bool value) => SetString(name, value.ToString());
 
@@ -107,6 +130,19 @@ internal static class UserConfigurationStore
             or System.Security.SecurityException)
         {
             return false;
+        }
+    }
+
+    private sealed class DeferredWrites : IDisposable
+    {
+        public void Dispose()
+        {
+            var writes = _deferredWrites;
+            _deferredWrites = null;
+            if (writes is not null)
+            {
+                AutomationProfileStore.SetActiveSettings(writes);
+            }
         }
     }
 }

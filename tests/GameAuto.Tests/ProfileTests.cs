@@ -103,7 +103,7 @@ public sealed class ProfileTests
     }
 
     [Fact]
-    public void Settings_read_profile_then_raw_then_default_in_the_invariant_culture()
+    public void Settings_read_profile_then_raw_then_default_in_the_invariant_culture_and_defer_together()
     {
         AutomationProfileStore.Initialize();
         var name = "Tests.Lookup." + Guid.NewGuid().ToString("N");
@@ -125,5 +125,15 @@ public sealed class ProfileTests
 
         Assert.Equal("9.5", UserConfigurationStore.GetString(name, string.Empty));
         Assert.Equal("8", UserConfigurationStore.GetRawString(name, string.Empty));
+
+        // Deferred writes read back at once and reach the profile together when the scope ends.
+        using (UserConfigurationStore.DeferWrites())
+        {
+            UserConfigurationStore.SetInt(name, 10);
+            Assert.Equal(10, UserConfigurationStore.GetInt(name, 0));
+            Assert.True(AutomationProfileStore.TryGetActiveSetting(name, out var saved) && saved == "9.5");
+        }
+
+        Assert.True(AutomationProfileStore.TryGetActiveSetting(name, out var flushed) && flushed == "10");
     }
 }
