@@ -1,7 +1,6 @@
 /*
  * Calibration: the form on a screenshot, the first-run step (its eligibility, its choice and the
  * applicator), the region snapshot, and the accuracy tracker's keep/discard rules and ratings.
- * Tests that apply a calibration restore the shared configs they changed.
  */
 namespace GameAuto.Tests;
 
@@ -39,29 +38,20 @@ public sealed class CalibrationTests
     public void Applicator_writes_known_regions_rescaled_and_leaves_configs_without_regions_alone()
     {
         var (combat, invite, respawn) = (CombatAwarenessConfig.Load(), AutoPartyInviteConfig.Load(), AutoRespawnConfig.Load());
-        try
-        {
-            var count = FirstRunCalibrationApplicator.Apply(Document(400, 300,
-                Region("player_hp", 10, 20, 100, 8, gauge: true),
-                Region("party_member_2_hp", 300, 40, 90, 6, gauge: true),
-                Region("leader", 50, 60, 40, 20)), Client);
+        var count = FirstRunCalibrationApplicator.Apply(Document(400, 300,
+            Region("player_hp", 10, 20, 100, 8, gauge: true),
+            Region("party_member_2_hp", 300, 40, 90, 6, gauge: true),
+            Region("leader", 50, 60, 40, 20)), Client);
 
-            Assert.Equal(3, count);
-            var applied = CombatAwarenessConfig.Load();
-            Assert.Equal(new ScreenGaugeConfig(20, 40, 200, 16, "Red", 2), applied.PlayerHpGauge);
-            Assert.Equal(new Rectangle(600, 80, 180, 12), applied.PartyMemberHpGauges[1].ToRectangle());
-            Assert.Equal(combat.PlayerMpGauge, applied.PlayerMpGauge);
-            Assert.Equal((800, 600), (applied.CalibrationClientWidth, applied.CalibrationClientHeight));
-            Assert.Equal(new Rectangle(100, 120, 80, 40), AutoRespawnConfig.Load().LeaderButton.ToRectangle());
-            Assert.Equal(respawn.RespawnWindow, AutoRespawnConfig.Load().RespawnWindow);
-            Assert.Same(invite, AutoPartyInviteConfig.Load());
-        }
-        finally
-        {
-            CombatAwarenessConfig.Save(combat);
-            AutoPartyInviteConfig.Save(invite);
-            AutoRespawnConfig.Save(respawn);
-        }
+        Assert.Equal(3, count);
+        var applied = CombatAwarenessConfig.Load();
+        Assert.Equal(new ScreenGaugeConfig(20, 40, 200, 16, "Red", 2), applied.PlayerHpGauge);
+        Assert.Equal(new Rectangle(600, 80, 180, 12), applied.PartyMemberHpGauges[1].ToRectangle());
+        Assert.Equal(combat.PlayerMpGauge, applied.PlayerMpGauge);
+        Assert.Equal((800, 600), (applied.CalibrationClientWidth, applied.CalibrationClientHeight));
+        Assert.Equal(new Rectangle(100, 120, 80, 40), AutoRespawnConfig.Load().LeaderButton.ToRectangle());
+        Assert.Equal(respawn.RespawnWindow, AutoRespawnConfig.Load().RespawnWindow);
+        Assert.Same(invite, AutoPartyInviteConfig.Load());
     }
 
     [Fact]

@@ -98,8 +98,6 @@ public sealed class ProfileTests
 
         AutomationProfileStore.Save([]);
         Assert.Equal(profiles.Count, AutomationProfileStore.Load().Count);
-        profiles.RemoveAll(profile => profile.Name.StartsWith("Aaa ", StringComparison.Ordinal));
-        AutomationProfileStore.Save(profiles);
     }
 
     [Fact]

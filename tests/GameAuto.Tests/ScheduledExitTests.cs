@@ -26,24 +26,16 @@ public sealed class ScheduledExitTests
     public void The_schedule_keeps_its_local_time_through_save_and_load()
     {
         AutomationProfileStore.Initialize();
-        var original = ScheduledExitConfig.Load();
-        try
-        {
-            // A DateTimePicker's value carries no kind; it is the user's wall-clock time.
-            var picked = new DateTime(2031, 7, 15, 21, 30, 0, DateTimeKind.Unspecified);
-            var config = new ScheduledExitConfig(true, ScheduledExitConfig.FromLocalDateTime(picked), true);
-            config.Save();
-            var loaded = ScheduledExitConfig.Load();
-            Assert.Equal(config, loaded);
-            Assert.Equal((picked, config.ScheduledTime.Offset), (loaded.ScheduledTime.LocalDateTime, loaded.ScheduledTime.Offset));
+        // A DateTimePicker's value carries no kind; it is the user's wall-clock time.
+        var picked = new DateTime(2031, 7, 15, 21, 30, 0, DateTimeKind.Unspecified);
+        var config = new ScheduledExitConfig(true, ScheduledExitConfig.FromLocalDateTime(picked), true);
+        config.Save();
+        var loaded = ScheduledExitConfig.Load();
+        Assert.Equal(config, loaded);
+        Assert.Equal((picked, config.ScheduledTime.Offset), (loaded.ScheduledTime.LocalDateTime, loaded.ScheduledTime.Offset));
 
-            var fallback = DateTimeOffset.Now;
-            Assert.Equal(fallback, ScheduledExitConfig.ParseScheduledTime("2031-07-15 21:30", fallback));
-        }
-        finally
-        {
-            original.Save();
-        }
+        var fallback = DateTimeOffset.Now;
+        Assert.Equal(fallback, ScheduledExitConfig.ParseScheduledTime("2031-07-15 21:30", fallback));
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /*
  * The settings: rule text, key text, the configs' round trips through the store, and the
- * validator's key rules. Tests that save restore the shared configs they changed.
+ * validator's key rules.
  */
 using System.Reflection;
 
@@ -34,40 +34,24 @@ public sealed class SettingsTests
             "", "", "", out _, out error));
         Assert.Equal("The attack skill priority count does not match its rule count.", error);
 
-        var original = AutoSkillRotationConfig.Load();
-        try
-        {
-            AutoSkillRotationConfig.Save(config);
-            var loaded = Reload<AutoSkillRotationConfig>();
-            Assert.Equal(config.Skills, loaded.Skills);
-            Assert.Equal(config.SupportSkills, loaded.SupportSkills);
-            Assert.Equal(config.Buffs, loaded.Buffs);
-            Assert.Equal(EqualPriorityPolicy.StrictTopToBottom, loaded.EqualPriorityPolicy);
-        }
-        finally
-        {
-            AutoSkillRotationConfig.Save(original);
-        }
+        AutoSkillRotationConfig.Save(config);
+        var loaded = Reload<AutoSkillRotationConfig>();
+        Assert.Equal(config.Skills, loaded.Skills);
+        Assert.Equal(config.SupportSkills, loaded.SupportSkills);
+        Assert.Equal(config.Buffs, loaded.Buffs);
+        Assert.Equal(EqualPriorityPolicy.StrictTopToBottom, loaded.EqualPriorityPolicy);
     }
 
     [Fact]
     public void An_empty_potion_key_saves_and_loads_that_potion_off()
     {
-        var original = AutoPotionConfig.Load();
-        try
-        {
-            AutoPotionConfig.SavePotionUiSettings(true, 40, " ", 30, "Shift+F2", 150, "F3", "game");
-            var loaded = Reload<AutoPotionConfig>();
-            Assert.True(loaded.Enabled);
-            Assert.Equal(PotionRule.Disabled, loaded.Hp);
-            Assert.Equal(new PotionRule(true, 30, Keys.Shift | Keys.F2), loaded.Mp);
-            Assert.Equal(new PotionRule(true, 100, Keys.F3), loaded.Sp);
-            Assert.Equal("game", loaded.ScreenProcessName);
-        }
-        finally
-        {
-            AutoPotionConfig.Save(original);
-        }
+        AutoPotionConfig.SavePotionUiSettings(true, 40, " ", 30, "Shift+F2", 150, "F3", "game");
+        var loaded = Reload<AutoPotionConfig>();
+        Assert.True(loaded.Enabled);
+        Assert.Equal(PotionRule.Disabled, loaded.Hp);
+        Assert.Equal(new PotionRule(true, 30, Keys.Shift | Keys.F2), loaded.Mp);
+        Assert.Equal(new PotionRule(true, 100, Keys.F3), loaded.Sp);
+        Assert.Equal("game", loaded.ScreenProcessName);
     }
 
     [Fact]
@@ -90,45 +74,35 @@ public sealed class SettingsTests
     [Fact]
     public void Respawn_and_invite_settings_load_back_as_saved()
     {
-        var respawn = AutoRespawnConfig.Load();
-        var invite = AutoPartyInviteConfig.Load();
-        try
+        var saved = new AutoRespawnConfig
         {
-            var saved = new AutoRespawnConfig
-            {
-                Button = AutoRespawnButton.Leader,
-                ScreenProcessName = "game",
-                DeathHpThresholdPercent = 12.5m,
-                ReturnToSpotEnabled = true,
-                MapKey = Keys.Control | Keys.M,
-                MountAfterRespawnEnabled = true,
-                MountKey = Keys.D7,
-                MountDelayMilliseconds = 900,
-                ReturnAfterLeaderRespawn = true,
-            }.WithCalibration(new ScreenRegionConfig(160, 60, 480, 420, "Gold"), new ScreenRegionConfig(302, 400, 90, 42),
-                ScreenRegionConfig.Empty, ScreenRegionConfig.Empty, new ScreenRegionConfig(560, 130, 48, 48),
-                [new ScreenRegionConfig(380, 300, 48, 48, "#00E600", 20, ScreenRegionAnchor.Center), new ScreenRegionConfig(400, 320, 48, 48)],
-                new Size(800, 600), new RespawnVisualDetectionConfig { Profile = RespawnHudProfile.Gold, AccentColor = "#C89632", AutoLocateWindow = false });
-            AutoRespawnConfig.Save(saved);
-            var loaded = Reload<AutoRespawnConfig>();
-            Assert.Equal(saved.ReturnWaypoints, loaded.ReturnWaypoints);
-            Assert.Equal(saved, loaded with { ReturnWaypoints = saved.ReturnWaypoints });
-            Assert.True(loaded.Enabled && loaded.CanUseMountAfterRespawn);
+            Button = AutoRespawnButton.Leader,
+            ScreenProcessName = "game",
+            DeathHpThresholdPercent = 12.5m,
+            ReturnToSpotEnabled = true,
+            MapKey = Keys.Control | Keys.M,
+            MountAfterRespawnEnabled = true,
+            MountKey = Keys.D7,
+            MountDelayMilliseconds = 900,
+            ReturnAfterLeaderRespawn = true,
+        }.WithCalibration(new ScreenRegionConfig(160, 60, 480, 420, "Gold"), new ScreenRegionConfig(302, 400, 90, 42),
+            ScreenRegionConfig.Empty, ScreenRegionConfig.Empty, new ScreenRegionConfig(560, 130, 48, 48),
+            [new ScreenRegionConfig(380, 300, 48, 48, "#00E600", 20, ScreenRegionAnchor.Center), new ScreenRegionConfig(400, 320, 48, 48)],
+            new Size(800, 600), new RespawnVisualDetectionConfig { Profile = RespawnHudProfile.Gold, AccentColor = "#C89632", AutoLocateWindow = false });
+        AutoRespawnConfig.Save(saved);
+        var loaded = Reload<AutoRespawnConfig>();
+        Assert.Equal(saved.ReturnWaypoints, loaded.ReturnWaypoints);
+        Assert.Equal(saved, loaded with { ReturnWaypoints = saved.ReturnWaypoints });
+        Assert.True(loaded.Enabled && loaded.CanUseMountAfterRespawn);
 
-            var savedInvite = new AutoPartyInviteConfig { Action = PartyInviteAction.Decline, ScreenProcessName = "game" }
-                .WithCalibration(new(279, 300, 114, 37, "#3CB43C", 18, ScreenRegionAnchor.Center),
-                    new(407, 300, 114, 37, "#C83C3C", 25, ScreenRegionAnchor.Proportional),
-                    new Size(800, 600), new(279, 189, 242, 3, "#D4AF37", 18, ScreenRegionAnchor.TopLeft));
-            AutoPartyInviteConfig.Save(savedInvite);
-            Assert.Equal(savedInvite, Reload<AutoPartyInviteConfig>());
-            Assert.True(savedInvite.HasDetectionCalibration);
-            Assert.False((savedInvite with { DeclineButton = savedInvite.DeclineButton with { Color = "" } }).HasDetectionCalibration);
-        }
-        finally
-        {
-            AutoRespawnConfig.Save(respawn);
-            AutoPartyInviteConfig.Save(invite);
-        }
+        var savedInvite = new AutoPartyInviteConfig { Action = PartyInviteAction.Decline, ScreenProcessName = "game" }
+            .WithCalibration(new(279, 300, 114, 37, "#3CB43C", 18, ScreenRegionAnchor.Center),
+                new(407, 300, 114, 37, "#C83C3C", 25, ScreenRegionAnchor.Proportional),
+                new Size(800, 600), new(279, 189, 242, 3, "#D4AF37", 18, ScreenRegionAnchor.TopLeft));
+        AutoPartyInviteConfig.Save(savedInvite);
+        Assert.Equal(savedInvite, Reload<AutoPartyInviteConfig>());
+        Assert.True(savedInvite.HasDetectionCalibration);
+        Assert.False((savedInvite with { DeclineButton = savedInvite.DeclineButton with { Color = "" } }).HasDetectionCalibration);
     }
 
     [Fact]
