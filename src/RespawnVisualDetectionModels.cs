@@ -5,6 +5,7 @@
  * visibility, bounds, matched profile, confidence and button candidates, with a shared NotFound
  * value.
  */
+using System.Collections.Concurrent;
 using System.Drawing;
 
 namespace GameAuto;
@@ -51,8 +52,18 @@ internal sealed record RespawnVisualDetectionConfig
         };
     }
 
+    /// <summary>
+    /// Each colour text is normalized and parsed once: the readers ask for every pixel they test,
+    /// and FromHtml goes through ColorConverter, which under Mono costs more than the pixel test.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, string> NormalizedAccentColors = new();
+    private static readonly ConcurrentDictionary<string, Color> ParsedAccentColors = new();
+
     /// <summary>Normalizes blank, legacy "Auto", and known color names into a canonical hex color.</summary>
-    public static string NormalizeAccentColor(string value)
+    public static string NormalizeAccentColor(string value) =>
+        value is null ? string.Empty : NormalizedAccentColors.GetOrAdd(value, NormalizeAccentColorText);
+
+    private static string NormalizeAccentColorText(string value)
     {
         if (string.IsNullOrWhiteSpace(value) ||
             string.Equals(value, "Auto", StringComparison.OrdinalIgnoreCase))
@@ -88,13 +99,20 @@ internal sealed record RespawnVisualDetectionConfig
         // usable color from "none".
         if (normalized.Length == 7)
         {
-            color = ColorTranslator.FromHtml(normalized);
+            color = FromNormalizedAccentColor(normalized);
             return true;
         }
 
         color = Color.Empty;
         return false;
     }
+
+    /// <summary>
+    /// A normalized "#RRGGBB" as FromHtml reads it, kept as plain ARGB: FromHtml can answer with a
+    /// named colour (such as Gold), whose channels Mono looks up again on every read.
+    /// </summary>
+    internal static Color FromNormalizedAccentColor(string normalized) =>
+        ParsedAccentColors.GetOrAdd(normalized, text => Color.FromArgb(ColorTranslator.FromHtml(text).ToArgb()));
 }
 
 internal sealed record RespawnWindowDetectionResult(

@@ -25,8 +25,8 @@ internal static class ScreenColorMatcher
         }
 
         var normalized = RespawnVisualDetectionConfig.NormalizeAccentColor(expected);
-        // Only a seven-character normalized value is read as a colour by ColorTranslator.FromHtml;
-        // any other length takes the fallback path.
+        // Only a seven-character normalized value is read as a colour; any other length takes the
+        // fallback path.
         if (normalized.Length != 7)
         {
             return automaticMatcher is null
@@ -34,7 +34,7 @@ internal static class ScreenColorMatcher
                 : automaticMatcher(color);
         }
 
-        var target = ColorTranslator.FromHtml(normalized);
+        var target = RespawnVisualDetectionConfig.FromNormalizedAccentColor(normalized);
         // Screen samples can contain renderer/compression variance even when
         // the operator chooses an exact monitor pixel. Treat 1% as a 1.65%
         // color-distance allowance, with 100% covering the whole RGB cube.

@@ -93,8 +93,13 @@ static Window client_of(Window top, int depth)
     return found;
 }
 
+/* Only a reparenting window manager makes frames, and it is the one client
+ * that redirects the root's substructure: without it every top-level is its
+ * own client, and the search below (a round trip per child) is skipped. */
 static Window handle_of(Window top)
 {
+    XWindowAttributes a;
+    if (!XGetWindowAttributes(dpy_, root(), &a) || !(a.all_event_masks & SubstructureRedirectMask)) return top;
     Window c = client_of(top, 2);
     return c ? c : top;
 }
