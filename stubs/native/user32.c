@@ -95,11 +95,16 @@ static Window client_of(Window top, int depth)
 
 /* Only a reparenting window manager makes frames, and it is the one client
  * that redirects the root's substructure: without it every top-level is its
- * own client, and the search below (a round trip per child) is skipped. */
-static Window handle_of(Window top)
+ * own client, and handle_of skips the search (a round trip per child). */
+static int managed(void)
 {
     XWindowAttributes a;
-    if (!XGetWindowAttributes(dpy_, root(), &a) || !(a.all_event_masks & SubstructureRedirectMask)) return top;
+    return XGetWindowAttributes(dpy_, root(), &a) && (a.all_event_masks & SubstructureRedirectMask);
+}
+
+static Window handle_of(Window top, int frames)
+{
+    if (!frames) return top;
     Window c = client_of(top, 2);
     return c ? c : top;
 }
@@ -113,7 +118,7 @@ static Window toplevel_of(Window w)
         Window parent = query_parent(w, &kids, &n);
         if (kids) XFree(kids);
         if (!parent) return 0;
-        if (parent == r) return handle_of(w);
+        if (parent == r) return handle_of(w, managed());
         w = parent;
     }
     return 0;
@@ -128,6 +133,7 @@ BOOL EnumWindows(WNDENUMPROC callback, intptr_t lParam)
 {
     if (!callback || !enter()) return 0;
     Window *kids; unsigned n, i, count = 0;
+    int frames = managed();
     query_parent(root(), &kids, &n);
     /* XQueryTree lists bottom to top; Windows enumerates top first. The
      * callback runs unlocked, since it calls back into this library. */
@@ -136,7 +142,7 @@ BOOL EnumWindows(WNDENUMPROC callback, intptr_t lParam)
         XWindowAttributes a;
         xerror_ = 0; /* a window may vanish mid-walk; skip just that one */
         if (!attributes(kids[i], &a)) continue;
-        Window h = handle_of(kids[i]);
+        Window h = handle_of(kids[i], frames);
         if (a.map_state != IsUnmapped || wm_state(h) >= 0) handles[count++] = h;
     }
     if (kids) XFree(kids);
@@ -216,7 +222,7 @@ static Window under_pointer(void)
 {
     Window r, child = 0; int rx, ry, wx, wy; unsigned mask;
     XQueryPointer(dpy_, root(), &r, &child, &rx, &ry, &wx, &wy, &mask);
-    return child && !xerror_ ? handle_of(child) : 0;
+    return child && !xerror_ ? handle_of(child, managed()) : 0;
 }
 
 HWND GetForegroundWindow(void)
