@@ -676,8 +676,7 @@ internal sealed class AutoSkillService : IDisposable
                     // the fallback time, then starts the return route or the Esc reset.
                     if (automatedRespawnRebuffPending &&
                         IsAutomatedRespawnReadyForRebuff(
-                            combatAwarenessConfig.AliveDetectorEnabled ||
-                            autoRespawnConfig.Enabled,
+                            combatAwarenessConfig.AliveDetectorEnabled,
                             IsPlayerRecoveredFromDeath(
                                 awareness,
                                 autoRespawnConfig.DeathHpThresholdPercent,

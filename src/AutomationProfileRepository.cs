@@ -54,7 +54,8 @@ internal sealed class AutomationProfileRepository
         if (pending.IsFutureVersion)
             return CreateFutureVersionResult(pending.SchemaVersion);
         // 主文書と異なるpending文書はクラッシュリカバリの状態を表す。
-        if (pending.IsSupported && pending.Document is not null)
+        // A newer primary is never committed over; it is read below as a newer version.
+        if (pending.IsSupported && pending.Document is not null && !primary.IsFutureVersion)
         {
             // Identical JSON means the primary commit finished and only the pending clear was
             // lost. Otherwise pending is committed: primary is copied to backup only when it is a
@@ -252,10 +253,10 @@ internal sealed class AutomationProfileRepository
         settings["AutoPotion.SpKey"] = profile.SpPotionKey ?? string.Empty;
         settings["AutoRespawn.Button"] = profile.AutoRespawnButton
             ?? AutoRespawnButton.Off.ToString();
-        // A button name of "Off" in any casing gives "False"; any other non-null name gives
+        // A button name of "Off" in any casing, or none, gives "False"; any other name gives
         // "True".
         settings["AutoRespawn.Enabled"] = (!string.Equals(
-            profile.AutoRespawnButton, AutoRespawnButton.Off.ToString(),
+            profile.AutoRespawnButton ?? AutoRespawnButton.Off.ToString(), AutoRespawnButton.Off.ToString(),
             StringComparison.OrdinalIgnoreCase)).ToString();
         settings["AutoPartyInvite.Action"] = profile.PartyInviteAction
             ?? PartyInviteAction.Off.ToString();

@@ -213,6 +213,7 @@ internal sealed class CalibrationLibraryForm : Form
             _operationCancellation?.Cancel();
             _operationCancellation?.Dispose();
             (_client as IDisposable)?.Dispose();
+            components?.Dispose();
         }
 
         base.Dispose(disposing);

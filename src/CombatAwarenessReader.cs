@@ -281,24 +281,25 @@ internal static class CombatAwarenessReader
         }
 
         // Gray or black backgrounds are measured by scanning from the right. Other backgrounds
-        // fall through to the same span rules used for colour gauges.
+        // fall through to the same span rules used for colour gauges, applied to the columns
+        // that are not background: the HP that is left.
         if (grayOrBlackBackground)
         {
             return ReadGaugeFromRightSideMissingBackground(missingBackgroundByColumn);
         }
 
-        var firstMissingColumn = -1;
-        var lastMissingColumn = -1;
-        var missingColumns = 0;
+        var firstFillColumn = -1;
+        var lastFillColumn = -1;
+        var fillColumns = 0;
         var currentRun = 0;
         var longestRun = 0;
         for (var index = 0; index < missingBackgroundByColumn.Length; index++)
         {
-            if (missingBackgroundByColumn[index])
+            if (!missingBackgroundByColumn[index])
             {
-                firstMissingColumn = firstMissingColumn < 0 ? index : firstMissingColumn;
-                lastMissingColumn = index;
-                missingColumns++;
+                firstFillColumn = firstFillColumn < 0 ? index : firstFillColumn;
+                lastFillColumn = index;
+                fillColumns++;
                 currentRun++;
                 longestRun = Math.Max(longestRun, currentRun);
             }
@@ -308,16 +309,16 @@ internal static class CombatAwarenessReader
             }
         }
 
-        // The same rejection limits as colour gauges apply here, but to background columns,
-        // measured against the inference width.
-        return firstMissingColumn < 0
-            || missingColumns < Math.Max(2, inferenceBar.Width / 40)
+        // The same rejection limits as colour gauges apply here, to those fill columns, measured
+        // against the inference width.
+        return firstFillColumn < 0
+            || fillColumns < Math.Max(2, inferenceBar.Width / 40)
             || longestRun < Math.Max(2, inferenceBar.Width / 50)
-            || firstMissingColumn > Math.Max(3, inferenceBar.Width / 3)
+            || firstFillColumn > Math.Max(3, inferenceBar.Width / 3)
             ? GaugeReadResult.Empty
             : new GaugeReadResult(
                 true,
-                Math.Clamp((lastMissingColumn - firstMissingColumn + 1) / (decimal)(inferenceBar.Width - firstMissingColumn) * 100, 0, 100));
+                Math.Clamp((lastFillColumn - firstFillColumn + 1) / (decimal)(inferenceBar.Width - firstFillColumn) * 100, 0, 100));
     }
 
     /// <summary>

@@ -478,6 +478,7 @@ internal sealed class CombatCalibrationForm : Form
         if (disposing)
         {
             _screenshot.Dispose();
+            components?.Dispose();
         }
 
         base.Dispose(disposing);

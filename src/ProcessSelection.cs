@@ -86,9 +86,8 @@ internal sealed class ProcessSelection
             }
             catch
             {
-                // If the PID lookup throws, for example because the process has exited, the result
-                // is null and the name is not tried.
-                return null;
+                // If the PID lookup throws, for example because the process has exited, the name
+                // lookup below is tried, so a restarted target is still found.
             }
         }
 

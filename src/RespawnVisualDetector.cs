@@ -457,10 +457,16 @@ internal static class RespawnVisualDetector
             FindLongestButtonRun(reader, search, y, profile, config, out var runStart, out var runLength);
             // For that 600-wide window a row's run must be at least 50 pixels long.
             var minimumRunLength = Math.Max(30, window.Width / 12);
+            // A short row within SampleStep rows of the group's bottom leaves the group open, so
+            // the next long row bridges it.
             if (runLength < minimumRunLength)
             {
-                CommitButtonGroup(active, completed);
-                active = null;
+                if (active is not null && y > active.Bottom + SampleStep)
+                {
+                    CommitButtonGroup(active, completed);
+                    active = null;
+                }
+
                 continue;
             }
 

@@ -56,12 +56,13 @@ public sealed class ProfileTests
         var storage = new MemoryStorage();
         storage.Values["Custom.Key"] = "F5";
         storage.Values[AutomationProfileStore.LegacyProfilesKey] =
-            """[{"Name":"Farm","AttackKey":"A","AutoRespawnButton":"Leader"},{"Name":"Farm"}]""";
+            """[{"Name":"Farm","AttackKey":"A","AutoRespawnButton":"Leader"},{"Name":"Farm","AutoRespawnButton":null}]""";
         var legacy = Load(storage);
         Assert.Equal(AutomationProfileLoadSource.LegacyProfiles, legacy.Source);
         Assert.Equal(new[] { "Farm", "Farm (2)" }, legacy.Document.Profiles.Select(profile => profile.Name));
         Assert.Equal("A", legacy.Document.Profiles[0].Settings["AutoSkill.AttackKey"]);
         Assert.Equal("F5", legacy.Document.Profiles[1].Settings["Custom.Key"]);
+        Assert.Equal(["True", "False"], legacy.Document.Profiles.Select(profile => profile.Settings["AutoRespawn.Enabled"]));
 
         var single = new MemoryStorage();
         single.Values["AutoPotion.HpKey"] = "F5";
@@ -80,6 +81,11 @@ public sealed class ProfileTests
         var result = Load(storage);
         Assert.True(result.IsReadOnly);
         Assert.Equal(AutomationProfileLoadSource.FutureVersion, result.Source);
+        Assert.Equal(newer, storage.Values[AutomationProfileStore.DocumentKey]);
+
+        // A version-1 pending copy left over is not committed over the newer primary either.
+        storage.Values[AutomationProfileStore.PendingDocumentKey] = Document("B", 1, "B");
+        Assert.Equal(AutomationProfileLoadSource.FutureVersion, Load(storage).Source);
         Assert.Equal(newer, storage.Values[AutomationProfileStore.DocumentKey]);
     }
 

@@ -1,7 +1,7 @@
 /*
- * The Windows layer over its stand-ins: the process picker's text, and, with the stand-in game
- * running on the test display, the game's client bounds, a capture of its HP gauge, keys and
- * clicks dispatched to it, and the network probe counting its server link.
+ * The Windows layer over its stand-ins: the process picker's text and its lookup by name, and,
+ * with the stand-in game running on the test display, the game's client bounds, a capture of its
+ * HP gauge, keys and clicks dispatched to it, and the network probe counting its server link.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -25,6 +25,10 @@ public sealed class WindowsLayerTests
         var parsed = ProcessSelection.Parse(text);
         Assert.Equal((current.ProcessName, current.Id), (parsed.ProcessName, parsed.ProcessId));
         Assert.Equal(current.Id, parsed.TryGetProcess()?.Id);
+        // A target restarted under a new PID is found by its name.
+        using var exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
+        exited.WaitForExit();
+        Assert.Equal(current.ProcessName, new ProcessSelection(current.ProcessName, exited.Id).TryGetProcess()?.ProcessName);
 
         Assert.Equal(("game", (int?)null), (ProcessSelection.Parse(" game.EXE ").ProcessName, ProcessSelection.Parse("game.exe").ProcessId));
         Assert.Equal("tool PID x", ProcessSelection.Parse("tool PID x").ProcessName);
