@@ -253,10 +253,10 @@ internal sealed class AutomationProfileRepository
         settings["AutoPotion.SpKey"] = profile.SpPotionKey ?? string.Empty;
         settings["AutoRespawn.Button"] = profile.AutoRespawnButton
             ?? AutoRespawnButton.Off.ToString();
-        // A button name of "Off" in any casing, or none, gives "False"; any other name gives
-        // "True".
+        // Read from the button just written, so a missing name ("Off") or "Off" in any casing
+        // gives "False"; any other name gives "True".
         settings["AutoRespawn.Enabled"] = (!string.Equals(
-            profile.AutoRespawnButton ?? AutoRespawnButton.Off.ToString(), AutoRespawnButton.Off.ToString(),
+            settings["AutoRespawn.Button"], AutoRespawnButton.Off.ToString(),
             StringComparison.OrdinalIgnoreCase)).ToString();
         settings["AutoPartyInvite.Action"] = profile.PartyInviteAction
             ?? PartyInviteAction.Off.ToString();

@@ -56,9 +56,9 @@ internal static class TextBoxPlaceholderShim
 /// <summary>
 /// .NET 8's PeriodicTimer over a TimeProvider (Microsoft.Bcl.TimeProvider has only the provider).
 /// Ticks that pass while nobody waits count as one, and a cancelled token ends the wait even with a
-/// tick pending, as in .NET. A waiter goes on, where the runtime
-/// inlines it (no synchronization context), on the thread that fires the tick, so a test clock
-/// that fires ticks itself steps the loop in turn.
+/// tick pending, as in .NET. A waiter goes on, where the runtime inlines it (no synchronization
+/// context), on the thread that fires the tick, so a test clock that fires ticks itself steps the
+/// loop in turn.
 /// </summary>
 internal sealed class PeriodicTimer : IDisposable
 {
