@@ -30,8 +30,8 @@ internal sealed record AutoRespawnConfig
     public string ScreenProcessName { get; init; } = string.Empty;
     public int CooldownMilliseconds { get; init; } = 3000;
     /// <summary>The defaults match PlayerDeathConfirmationTracker's own and the threshold default of the service.</summary>
-    public int DeathCheckIntervalMilliseconds { get; init; } = 700;
-    public int DeathConfirmationChecks { get; init; } = 3;
+    public int DeathCheckIntervalMilliseconds { get; init; } = PlayerDeathConfirmationTracker.RequiredCheckIntervalMilliseconds;
+    public int DeathConfirmationChecks { get; init; } = PlayerDeathConfirmationTracker.RequiredConsecutiveDeadSamples;
     public decimal DeathHpThresholdPercent { get; init; } = 10m;
     public ScreenRegionConfig RespawnWindow { get; init; } = ScreenRegionConfig.Empty;
     public ScreenRegionConfig RespawnInPartyButton { get; init; } = ScreenRegionConfig.Empty;

@@ -99,7 +99,7 @@ internal sealed class AutoSkillRotationConfig
     /// <summary>
     /// Matches MaximumTargetAcquireDelayMilliseconds, the largest value TryParse allows.
     /// </summary>
-    public int TargetAcquireDelayMilliseconds { get; init; } = 80;
+    public int TargetAcquireDelayMilliseconds { get; init; } = MaximumTargetAcquireDelayMilliseconds;
     public int AttackIntervalMilliseconds { get; init; } = 500;
 
     public IReadOnlyList<BuffRule> Buffs { get; init; } = [];
@@ -575,8 +575,7 @@ internal sealed class AutoSkillRotationConfig
     }
 
     /// <summary>
-    /// One active D1 skill every 1,000 ms with no attack key; the HP threshold argument receives
-    /// AttackIntervalStepMilliseconds, which is 100.
+    /// One active D1 skill every 1,000 ms with no attack key and an HP threshold of 100.
     /// </summary>
     private static AutoSkillRotationConfig CreateDefault() =>
         new()
@@ -584,7 +583,7 @@ internal sealed class AutoSkillRotationConfig
             AttackKey = Keys.None,
             CombatMode = CombatMode.Attack,
             AttackInputMode = AttackInputMode.KeyPress,
-            Skills = [new SkillRule(Keys.D1, 1000, true, AttackIntervalStepMilliseconds, DefaultCastDelayMilliseconds, DefaultPriority)],
+            Skills = [new SkillRule(Keys.D1, 1000, true, 100m, DefaultCastDelayMilliseconds, DefaultPriority)],
             SupportSkills = [],
             SkillIntervalMilliseconds = 1000,
             TargetAcquireDelayMilliseconds = MaximumTargetAcquireDelayMilliseconds,
@@ -783,7 +782,7 @@ internal sealed class AutoSkillRotationConfig
             SupportSkills = supportSkills,
             SkillIntervalMilliseconds = Math.Max(
                 MinimumTimingMilliseconds,
-                Math.Min(attackSkills.Count > 0 ? attackSkills[0].IntervalMilliseconds : 1_000, 3_600_000)),
+                Math.Min(attackSkills.Count > 0 ? attackSkills[0].IntervalMilliseconds : 1_000, MaximumTimingMilliseconds)),
             TargetAcquireDelayMilliseconds = Math.Max(MinimumTimingMilliseconds, Math.Min(targetAcquireDelayMilliseconds, MaximumTargetAcquireDelayMilliseconds)),
             AttackIntervalMilliseconds = NormalizeAttackInterval(attackIntervalMilliseconds),
             Buffs = buffs
@@ -1275,9 +1274,9 @@ internal sealed class AutoSkillRotationConfig
                 return false;
             }
 
-            // The HP threshold defaults to 100 (AttackIntervalStepMilliseconds) for every rule
-            // without a threshold segment, including all attack rules.
-            decimal hpThreshold = AttackIntervalStepMilliseconds;
+            // The HP threshold defaults to 100 for every rule without a threshold segment,
+            // including all attack rules.
+            decimal hpThreshold = 100m;
             int activityIndex = 2;
             // In support rules the third segment is either the state or the threshold:
             // "F1:2000:inactive" keeps threshold 100 and is inactive, while "F1:2000:45:inactive"
@@ -1291,11 +1290,11 @@ internal sealed class AutoSkillRotationConfig
                     activityIndex = 2;
                 }
                 else if (!decimal.TryParse(parts[2], NumberStyles.Number, CultureInfo.InvariantCulture, out hpThreshold) ||
-                         hpThreshold < 1m || hpThreshold > AttackIntervalStepMilliseconds)
+                         hpThreshold < 1m || hpThreshold > 100m)
                 {
                     // Accepted thresholds run from 1 through 100 and may be fractional such as
                     // 45.5, since NumberStyles.Number allows a decimal point.
-                    errorMessage = $"'{parts[2]}' is not a valid support HP threshold. Use 1 through {AttackIntervalStepMilliseconds}.";
+                    errorMessage = $"'{parts[2]}' is not a valid support HP threshold. Use 1 through 100.";
                     return false;
                 }
                 else

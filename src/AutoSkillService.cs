@@ -946,7 +946,7 @@ internal sealed class AutoSkillService : IDisposable
                                             GetPostRespawnStageAfterArrivalObservation(
                                                 true, arrivalConfirmed);
                                         nextPostRespawnReturnActionAt =
-                                            observationTime.AddMilliseconds(50);
+                                            observationTime.AddMilliseconds(PostRespawnMarkerConfirmationMilliseconds);
                                         ReportPauseStatus(
                                             observationTime,
                                             $"Paused - confirming {FormatReturnTargetName(postRespawnReturnRoute.CurrentTargetIndex, autoRespawnConfig.ReturnWaypoints.Count)} marker");

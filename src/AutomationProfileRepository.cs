@@ -219,7 +219,7 @@ internal sealed class AutomationProfileRepository
         // The first migrated profile becomes the active one.
         return new AutomationProfilesDocument
         {
-            SchemaVersion = 1,
+            SchemaVersion = AutomationProfilesDocument.CurrentSchemaVersion,
             ActiveProfileName = profiles[0].Name,
             CreatedUtc = now,
             UpdatedUtc = now,
@@ -337,7 +337,7 @@ internal sealed class AutomationProfileRepository
             if (!root.TryGetProperty(nameof(AutomationProfilesDocument.SchemaVersion), out var version)
                 || !version.TryGetInt32(out var schemaVersion))
                 return DocumentReadResult.Invalid;
-            if (schemaVersion > 1)
+            if (schemaVersion > AutomationProfilesDocument.CurrentSchemaVersion)
                 return DocumentReadResult.Future(schemaVersion);
 
             // Versions of 1 or below are fully deserialized, and anything other than 1 then fails
@@ -357,7 +357,7 @@ internal sealed class AutomationProfileRepository
         AutomationProfilesDocument document,
         out string errorMessage)
     {
-        if (document.SchemaVersion != 1)
+        if (document.SchemaVersion != AutomationProfilesDocument.CurrentSchemaVersion)
         {
             errorMessage = $"Unsupported profile schema version {document.SchemaVersion}.";
             return false;

@@ -71,7 +71,7 @@ internal static class AutomationProfileStore
                 : clones.FirstOrDefault()?.Name ?? "Default";
             var next = new AutomationProfilesDocument
             {
-                SchemaVersion = 1,
+                SchemaVersion = AutomationProfilesDocument.CurrentSchemaVersion,
                 ActiveProfileName = activeName,
                 CreatedUtc = current.Document.CreatedUtc,
                 UpdatedUtc = current.Document.UpdatedUtc,

@@ -195,7 +195,7 @@ internal sealed class CalibrationAccuracyTracker
             ObserveGauge("target_hp", awareness.TargetHpPercent);
             // At most seven party member gauges are graded, mapped to catalog ids for members 1 to
             // 7; any further snapshot entries are ignored.
-            for (int index = 0; index < awareness.PartyMemberHpPercents.Count && index < 7; index++)
+            for (int index = 0; index < awareness.PartyMemberHpPercents.Count && index < CombatAwarenessConfig.MaximumPartyMembers; index++)
             {
                 ObserveGauge(SharedCalibrationRegionCatalog.PartyMemberHp(index + 1), awareness.PartyMemberHpPercents[index]);
             }

@@ -218,7 +218,7 @@ internal static class CalibrationLibraryContract
 
             var respawn = region.RespawnVisualDetection;
             // The confidence range of 50 to 95 is narrower than the tolerance range of 1 to 100.
-            if (respawn.SchemaVersion != 1 ||
+            if (respawn.SchemaVersion != RespawnVisualDetectionConfig.CurrentSchemaVersion ||
                 !Enum.IsDefined(respawn.Profile) ||
                 respawn.ColorTolerancePercent is not (>= 1 and <= 100) ||
                 respawn.MinimumConfidencePercent is not (>= 50 and <= 95) ||

@@ -26,7 +26,7 @@ internal static class CalibrationRegionSnapshotFactory
         ];
         // Exactly seven gauges are read, so PartyMemberHpGauges must hold at least seven entries;
         // member numbers in the ids start at 1.
-        for (int index = 0; index < 7; index++)
+        for (int index = 0; index < CombatAwarenessConfig.MaximumPartyMembers; index++)
         {
             regions.Add(Gauge(SharedCalibrationRegionCatalog.PartyMemberHp(index + 1), combat.PartyMemberHpGauges[index]));
         }

@@ -154,7 +154,7 @@ internal sealed class CombatCalibrationForm : Form
         _targetHpRegion = scaledConfig.TargetHpGauge.ToRectangle();
         _attackButtonRegion = scaledConfig.AttackButton.ToRectangle();
         _partyMemberHpGauges = scaledConfig.PartyMemberHpGauges
-            .Take(7)
+            .Take(CombatAwarenessConfig.MaximumPartyMembers)
             .Concat(Enumerable.Repeat(new ScreenGaugeConfig(
                 0,
                 0,
@@ -164,8 +164,8 @@ internal sealed class CombatCalibrationForm : Form
                 2,
                 ScreenGaugeDetectionMode.FillColor,
                 18,
-                ScreenRegionAnchor.Proportional), 7))
-            .Take(7)
+                ScreenRegionAnchor.Proportional), CombatAwarenessConfig.MaximumPartyMembers))
+            .Take(CombatAwarenessConfig.MaximumPartyMembers)
             .ToArray();
         _partyMemberHpRegions = _partyMemberHpGauges.Select(gauge => gauge.ToRectangle()).ToArray();
         _partyRegion = scaledConfig.PartyIndicator.ToRectangle();
@@ -1409,7 +1409,7 @@ internal sealed class CombatCalibrationForm : Form
     {
         return _respawnVisualDetection with
         {
-            SchemaVersion = 1,
+            SchemaVersion = RespawnVisualDetectionConfig.CurrentSchemaVersion,
             AccentColor = RespawnWindow.Color,
             ColorTolerancePercent = RespawnWindow.ColorTolerancePercent,
             WindowAnchor = RespawnWindow.Anchor
@@ -1889,7 +1889,7 @@ internal sealed class CombatCalibrationForm : Form
         }
 
         options.Add(new CalibrationRegionOption("Final Return Spot", CalibrationRegionKind.ReturnSpot));
-        options.InsertRange(5, Enumerable.Range(0, 7).Select(index => new CalibrationRegionOption($"Party Member {index + 1} HP", CalibrationRegionKind.PartyMemberHp, PartyMemberIndex: index)));
+        options.InsertRange(5, Enumerable.Range(0, CombatAwarenessConfig.MaximumPartyMembers).Select(index => new CalibrationRegionOption($"Party Member {index + 1} HP", CalibrationRegionKind.PartyMemberHp, PartyMemberIndex: index)));
         return options;
     }
 

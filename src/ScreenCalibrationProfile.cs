@@ -75,7 +75,7 @@ internal static class SharedCalibrationRegionCatalog
     {
         zeroBasedIndex = -1;
 
-        for (var index = 0; index < 7; index++)
+        for (var index = 0; index < CombatAwarenessConfig.MaximumPartyMembers; index++)
         {
             if (string.Equals(id, PartyMemberHp(index + 1), StringComparison.Ordinal))
             {
@@ -98,9 +98,9 @@ internal static class SharedCalibrationRegionCatalog
             new(AttackButton, "Attack Button", SharedCalibrationRegionKind.Region),
         };
 
-        // The count of 7 here must match the loop bound in TryGetPartyMemberIndex, or catalog ids
-        // and slot lookups fall out of step.
-        definitions.AddRange(Enumerable.Range(1, 7).Select(index => new SharedCalibrationRegionDefinition(
+        // The count here must match the loop bound in TryGetPartyMemberIndex, or catalog ids and
+        // slot lookups fall out of step.
+        definitions.AddRange(Enumerable.Range(1, CombatAwarenessConfig.MaximumPartyMembers).Select(index => new SharedCalibrationRegionDefinition(
             PartyMemberHp(index),
             $"Party Member {index} HP",
             SharedCalibrationRegionKind.Gauge)));
@@ -138,7 +138,7 @@ internal sealed record SharedRespawnVisualDetection
     /// These defaults stay in effect when an object initializer or JSON payload leaves a property
     /// unset.
     /// </summary>
-    public int SchemaVersion { get; init; } = 1;
+    public int SchemaVersion { get; init; } = RespawnVisualDetectionConfig.CurrentSchemaVersion;
     public RespawnHudProfile Profile { get; init; }
     public string AccentColor { get; init; } = string.Empty;
     public int ColorTolerancePercent { get; init; } = 18;
