@@ -19,10 +19,9 @@ internal sealed class GameStateProvider : IGameStateProvider
         CombatAwarenessConfig config,
         DateTimeOffset observedAt)
     {
-        CombatAwarenessSnapshot snapshot = CombatAwarenessReader.Read(
+        return CombatAwarenessReader.Read(
             config,
-            frame);
-        return snapshot with
+            frame) with
         {
             ObservedAt = observedAt,
             FrameCapturedAt = frame.CapturedAt,

@@ -72,8 +72,7 @@ internal static class RegionColorAnalyzer
                 // Brighter pixels count more: saturation 0.5 at full brightness 255 weighs 0.5 ×
                 // (0.55 + 0.5) = 0.525.
                 var weight = saturation * (0.55 + (maximum / 510d));
-                var sample = new ColorSample(color, x, y, hueBin, saturation, weight);
-                accentSamples.Add(sample);
+                accentSamples.Add(new ColorSample(color, x, y, hueBin, saturation, weight));
                 hueWeights[hueBin] += weight;
             }
         }

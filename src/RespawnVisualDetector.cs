@@ -487,7 +487,7 @@ internal static class RespawnVisualDetector
         // most 133 pixels of height. Wider or taller groups are dropped as panel edges or other
         // large shapes.
         var minimumRows = Math.Max(6, window.Height / 50);
-        var mergedCandidates = MergeButtonFragments(completed.Where(candidate =>
+        return MergeButtonFragments(completed.Where(candidate =>
                 candidate.Rows >= minimumRows &&
                 candidate.Width <= window.Width * 4 / 5 &&
                 candidate.Height <= window.Height / 3)
@@ -495,7 +495,6 @@ internal static class RespawnVisualDetector
             .Select(candidate => candidate.Bounds)
             .ToArray(),
             window.Height);
-        return mergedCandidates;
     }
 
     /// <summary>
