@@ -1,7 +1,7 @@
 /*
  * The main window's game-process picker: an editable list of the running processes that own a
  * visible window, shown as "name.exe - PID n", with Refresh. Its text, picked or typed, is the
- * target process that the later parts (settings saves, the run, the character name) pass on.
+ * target process that the settings saves, the run and the character name pass on.
  */
 using System.Diagnostics;
 

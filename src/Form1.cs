@@ -1,7 +1,6 @@
 /*
- * The main window: profiles, the tray icon, and (as each part is joined) activation, the game
- * process, the settings groups and the run. Closing the window exits; the tray icon's menu shows
- * the window again or exits.
+ * The main window: profiles, the tray icon, activation, the game process, the settings groups and
+ * the run. Closing the window exits; the tray icon's menu shows the window again or exits.
  */
 namespace GameAuto;
 

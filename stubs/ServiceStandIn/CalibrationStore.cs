@@ -315,7 +315,7 @@ internal sealed class CalibrationStore
         if (_dataFile is not null) File.WriteAllText(_dataFile, JsonSerializer.Serialize(_entries, FileJson));
     }
 
-    /// <summary>The stand-in game's HUD (design section 4) and its centred respawn window.</summary>
+    /// <summary>The stand-in game's HUD and its centred respawn window.</summary>
     private static List<StoredCalibration> Seed()
     {
         static CalibrationRegion Gauge(string id, int x, int y, int width, int height, string color) =>
