@@ -506,11 +506,11 @@ internal sealed class AutoSkillService : IDisposable
                 // A false result with no reason means "wait". A reason would end the run as an
                 // error.
                 if (!TryPrepareInputTarget(targetProcess, foregroundOnly,
-                        out var pauseReason))
+                        out var inputTargetError))
                 {
-                    if (pauseReason is not null)
+                    if (inputTargetError is not null)
                     {
-                        errorMessage = pauseReason;
+                        errorMessage = inputTargetError;
                         break;
                     }
 
@@ -1658,7 +1658,7 @@ internal sealed class AutoSkillService : IDisposable
 
                 skillIndex = skillListIndex;
                 // One-based position, used only for display.
-                var nextSkillIndex = skillIndex + 1;
+                var skillNumber = skillIndex + 1;
                 // Default reason shown when no click point could be found. TryDispatchClick
                 // replaces it when the click itself fails.
                 var partyMemberClickFailure = "party member region is not calibrated";
@@ -1718,12 +1718,12 @@ internal sealed class AutoSkillService : IDisposable
                 nextSkillAction = GetNextSkillActionAt(nextSkillUse, observationTime);
                 ReportActionStatus(observationTime,
                     supportMode
-                        ? $"Support {nextSkillIndex}/{activeSkills.Count} -> party {supportPartyMemberIndex + 1} at {supportPartyMemberHpPercent:0.#}% -> {AutoSkillRotationConfig.FormatKeyForDisplay(skill.Key)}"
-                        : $"Skill {nextSkillIndex}/{activeSkills.Count} -> {AutoSkillRotationConfig.FormatKeyForDisplay(skill.Key)}");
+                        ? $"Support {skillNumber}/{activeSkills.Count} -> party {supportPartyMemberIndex + 1} at {supportPartyMemberHpPercent:0.#}% -> {AutoSkillRotationConfig.FormatKeyForDisplay(skill.Key)}"
+                        : $"Skill {skillNumber}/{activeSkills.Count} -> {AutoSkillRotationConfig.FormatKeyForDisplay(skill.Key)}");
                 PublishDashboard(observationTime, "Casting",
                     supportMode
                         ? $"Healing party {supportPartyMemberIndex + 1} ({supportPartyMemberHpPercent:0.#}%)"
-                        : $"Skill {nextSkillIndex}/{activeSkills.Count}", awareness);
+                        : $"Skill {skillNumber}/{activeSkills.Count}", awareness);
             }
         }
         catch (OperationCanceledException)

@@ -139,10 +139,10 @@ internal static class AutomationConfigurationValidator
 
         // Compares against DefaultKey, and only the first binding that uses it is named in the
         // message.
-        KeyBinding? startStopHotkey = bindings.FirstOrDefault(binding => binding.Key == AutomationHotkeyConfig.DefaultKey);
-        if (startStopHotkey is not null)
+        KeyBinding? conflictingBinding = bindings.FirstOrDefault(binding => binding.Key == AutomationHotkeyConfig.DefaultKey);
+        if (conflictingBinding is not null)
         {
-            errorMessage = $"{AutomationHotkeyConfig.DefaultKey.ToString().ToUpperInvariant()} is reserved for the global Start/Stop hotkey and cannot be used by {startStopHotkey.Usage}.";
+            errorMessage = $"{AutomationHotkeyConfig.DefaultKey.ToString().ToUpperInvariant()} is reserved for the global Start/Stop hotkey and cannot be used by {conflictingBinding.Usage}.";
             return false;
         }
 

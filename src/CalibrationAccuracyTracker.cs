@@ -204,11 +204,11 @@ internal sealed class CalibrationAccuracyTracker
             ObserveState("party_invitation_marker", partyInvitationVisible);
             // Party membership is nullable, and only a known value grades the indicator. Being in
             // a party confirms an accept click; not being in one confirms a reject click.
-            if (awareness.IsInParty is { } hasMainSquadMarker)
+            if (awareness.IsInParty is { } isInParty)
             {
-                ObserveState("party_indicator", hasMainSquadMarker);
-                ValidatePendingAction("party_accept", hasMainSquadMarker);
-                ValidatePendingAction("party_reject", !hasMainSquadMarker);
+                ObserveState("party_indicator", isInParty);
+                ValidatePendingAction("party_accept", isInParty);
+                ValidatePendingAction("party_reject", !isInParty);
             }
 
             // Only a definite target confirms an attack click; false or unknown leaves it pending
@@ -533,7 +533,7 @@ internal sealed class CalibrationAccuracyTracker
         Size clientSize,
         IReadOnlyList<SharedCalibrationRegion> regions)
     {
-        string fingerprint = JsonSerializer.Serialize(new
+        string serialized = JsonSerializer.Serialize(new
         {
             ProcessName = processName.ToUpperInvariant(),
             Width = clientSize.Width,
@@ -543,7 +543,7 @@ internal sealed class CalibrationAccuracyTracker
                 .Select(region => region with { AccuracyRating = 0m })
         }, JsonOptions);
 
-        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(fingerprint)));
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(serialized)));
     }
 
     /// <summary>
@@ -558,9 +558,9 @@ internal sealed class CalibrationAccuracyTracker
                 region => region.Id,
                 region =>
                 {
-                    string fingerprint = JsonSerializer.Serialize(region with { AccuracyRating = 0m }, JsonOptions);
+                    string serialized = JsonSerializer.Serialize(region with { AccuracyRating = 0m }, JsonOptions);
                     return Convert.ToHexString(SHA256.HashData(
-                        System.Text.Encoding.UTF8.GetBytes(fingerprint)));
+                        System.Text.Encoding.UTF8.GetBytes(serialized)));
                 },
                 StringComparer.Ordinal);
     }

@@ -258,7 +258,7 @@ internal sealed class CombatAwarenessConfig
 
         // Holds the calibration size as a Size, so every Scale call receives the old size and the
         // new size as a pair.
-        var scale = new Size(CalibrationClientWidth, CalibrationClientHeight);
+        var calibrationSize = new Size(CalibrationClientWidth, CalibrationClientHeight);
         return new CombatAwarenessConfig
         {
             TargetMonitorEnabled = TargetMonitorEnabled,
@@ -271,14 +271,14 @@ internal sealed class CombatAwarenessConfig
             ScreenProcessName = ScreenProcessName,
             CalibrationClientWidth = clientSize.Width,
             CalibrationClientHeight = clientSize.Height,
-            PlayerHpGauge = PlayerHpGauge.Scale(scale, clientSize),
-            PlayerMpGauge = PlayerMpGauge.Scale(scale, clientSize),
-            PlayerSpGauge = PlayerSpGauge.Scale(scale, clientSize),
-            TargetHpGauge = TargetHpGauge.Scale(scale, clientSize),
-            AttackButton = AttackButton.Scale(scale, clientSize),
-            PartyMemberHpGauges = PartyMemberHpGauges.Select(gauge => gauge.Scale(scale, clientSize)).ToArray(),
-            PartyIndicator = PartyIndicator.Scale(scale, clientSize),
-            SkillSlots = SkillSlots.Select(slot => slot.Scale(scale, clientSize)).ToArray()
+            PlayerHpGauge = PlayerHpGauge.Scale(calibrationSize, clientSize),
+            PlayerMpGauge = PlayerMpGauge.Scale(calibrationSize, clientSize),
+            PlayerSpGauge = PlayerSpGauge.Scale(calibrationSize, clientSize),
+            TargetHpGauge = TargetHpGauge.Scale(calibrationSize, clientSize),
+            AttackButton = AttackButton.Scale(calibrationSize, clientSize),
+            PartyMemberHpGauges = PartyMemberHpGauges.Select(gauge => gauge.Scale(calibrationSize, clientSize)).ToArray(),
+            PartyIndicator = PartyIndicator.Scale(calibrationSize, clientSize),
+            SkillSlots = SkillSlots.Select(slot => slot.Scale(calibrationSize, clientSize)).ToArray()
         };
     }
 

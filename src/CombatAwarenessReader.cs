@@ -169,7 +169,7 @@ internal static class CombatAwarenessReader
 
         // A column counts as fill when at least a quarter of its rows match, e.g. 2 of 10 rows.
         // Bars under 4 pixels tall need 1.
-        var minimumColumnRun = Math.Max(1, bar.Height / 4);
+        var minimumMatchingRows = Math.Max(1, bar.Height / 4);
         var firstFillColumn = -1;
         var lastFillColumn = -1;
         var matchedColumns = 0;
@@ -187,7 +187,7 @@ internal static class CombatAwarenessReader
                 }
             }
 
-            if (colorCount >= minimumColumnRun)
+            if (colorCount >= minimumMatchingRows)
             {
                 firstFillColumn = firstFillColumn < 0 ? x - bar.Left : firstFillColumn;
                 lastFillColumn = x - bar.Left;
@@ -248,15 +248,15 @@ internal static class CombatAwarenessReader
 
         // The rightmost two columns of the inference area, across the body rows, supply the median
         // colour that counts as empty background.
-        var expectedWidth = Math.Min(2, inferenceBar.Width);
-        var backgroundFromRightRight = inferenceBar.Right;
-        var backgroundFromRightLeft = Math.Max(inferenceBar.Left, backgroundFromRightRight - expectedWidth);
-        var expectedBackground = ReadMedianColor(reader, backgroundFromRightLeft, backgroundFromRightRight, bodyTop, bodyBottom);
+        var backgroundSampleWidth = Math.Min(2, inferenceBar.Width);
+        var backgroundSampleRight = inferenceBar.Right;
+        var backgroundSampleLeft = Math.Max(inferenceBar.Left, backgroundSampleRight - backgroundSampleWidth);
+        var expectedBackground = ReadMedianColor(reader, backgroundSampleLeft, backgroundSampleRight, bodyTop, bodyBottom);
         // Gray or black backgrounds use the looser neutral-tone comparison and a rounded-up
         // quarter of the body height. For a body height of 6, that threshold is 2 rather than 1.
         var grayOrBlackBackground = IsGrayOrBlackBackground(expectedBackground);
         var bodyHeight = Math.Max(1, bodyBottom - bodyTop);
-        var minimumMissingRun = grayOrBlackBackground
+        var minimumMissingRows = grayOrBlackBackground
             ? Math.Max(1, (bodyHeight + 3) / 4)
             : Math.Max(1, bodyHeight / 4);
         var missingBackgroundByColumn = new bool[inferenceBar.Width];
@@ -277,7 +277,7 @@ internal static class CombatAwarenessReader
 
             // Each entry records whether enough body rows in that column match the sampled
             // background.
-            missingBackgroundByColumn[x - inferenceBar.Left] = missingCount >= minimumMissingRun;
+            missingBackgroundByColumn[x - inferenceBar.Left] = missingCount >= minimumMissingRows;
         }
 
         // Gray or black backgrounds are measured by scanning from the right. Other backgrounds
@@ -331,7 +331,7 @@ internal static class CombatAwarenessReader
     {
         var requiredContinuousColumns = Math.Max(2, missingColumns.Count / 40);
         var firstMissingColumn = missingColumns.Count;
-        var continuousVisibleBackground = 0;
+        var consecutiveFillColumns = 0;
         var foundBoundary = false;
 
         for (var index = missingColumns.Count - 1; index >= 0; index--)
@@ -339,12 +339,12 @@ internal static class CombatAwarenessReader
             if (missingColumns[index])
             {
                 firstMissingColumn = index;
-                continuousVisibleBackground = 0;
+                consecutiveFillColumns = 0;
                 continue;
             }
 
-            continuousVisibleBackground++;
-            if (continuousVisibleBackground >= requiredContinuousColumns)
+            consecutiveFillColumns++;
+            if (consecutiveFillColumns >= requiredContinuousColumns)
             {
                 foundBoundary = true;
                 break;

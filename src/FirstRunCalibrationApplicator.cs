@@ -34,7 +34,7 @@ internal static class FirstRunCalibrationApplicator
         var members = combat.PartyMemberHpGauges.ToArray();
         PartyInviteButtonRegion accept = invite.ApproveButton;
         PartyInviteButtonRegion reject = invite.DeclineButton;
-        PartyInviteButtonRegion sharer = invite.InvitationPresence;
+        PartyInviteButtonRegion invitationPresence = invite.InvitationPresence;
         ScreenRegionConfig window = respawn.RespawnWindow;
         ScreenRegionConfig inParty = respawn.RespawnInPartyButton;
         ScreenRegionConfig leader = respawn.LeaderButton;
@@ -55,7 +55,7 @@ internal static class FirstRunCalibrationApplicator
                 case "attack_button": attack = ToRegion(region); combatChanged = true; break;
                 case "party_indicator": indicator = ToRegion(region); combatChanged = true; break;
                 case "party_accept": accept = ToPartyInvite(region); inviteChanged = true; break;
-                case "party_invitation_marker": sharer = ToPartyInvite(region); inviteChanged = true; break;
+                case "party_invitation_marker": invitationPresence = ToPartyInvite(region); inviteChanged = true; break;
                 case "party_reject": reject = ToPartyInvite(region); inviteChanged = true; break;
                 case "respawn_window":
                     window = ToRegion(region);
@@ -86,7 +86,7 @@ internal static class FirstRunCalibrationApplicator
         if (combatChanged)
             CombatAwarenessConfig.Save(combat.WithCalibration(playerHp, playerMp, playerSp, targetHp, indicator, null, targetSize, members, attack));
         if (inviteChanged)
-            AutoPartyInviteConfig.Save(invite.WithCalibration(accept, reject, targetSize, sharer));
+            AutoPartyInviteConfig.Save(invite.WithCalibration(accept, reject, targetSize, invitationPresence));
         // Return spot and waypoints are carried over unchanged from the loaded config.
         if (respawnChanged)
             AutoRespawnConfig.Save(respawn.WithCalibration(window, inParty, leader, notInParty, respawn.ReturnSpot, respawn.ReturnWaypoints, targetSize, detection));

@@ -509,7 +509,7 @@ partial class LiveRunStateForm
       	      ResumeLayout(false);
     }
 
-    private static void SetHelpLabelText(Label label, string text)
+    private static void SetLabelText(Label label, string text)
     {
         label.Text = text;
     }

@@ -39,15 +39,15 @@ public partial class LiveRunStateForm : Form
     /// </summary>
     internal void ApplySnapshot(AutomationDashboardSnapshot snapshot)
     {
-        SetHelpLabelText(lblState, snapshot.State);
-        SetHelpLabelText(lblAction, snapshot.LastAction);
-        SetHelpLabelText(lblTarget, snapshot.Target);
-        SetHelpLabelText(lblAlive, snapshot.Alive);
-        SetHelpLabelText(lblPlayerStats, Form1.FormatDashboardPlayerStats(snapshot));
-        SetHelpLabelText(lblTargetHp, snapshot.TargetHp);
-        SetHelpLabelText(lblParty, snapshot.Party);
-        SetHelpLabelText(lblEmergency, snapshot.Emergency);
-        SetHelpLabelText(lblServerConnection, "●  " + FormatServerConnection(snapshot.ServerConnection));
+        SetLabelText(lblState, snapshot.State);
+        SetLabelText(lblAction, snapshot.LastAction);
+        SetLabelText(lblTarget, snapshot.Target);
+        SetLabelText(lblAlive, snapshot.Alive);
+        SetLabelText(lblPlayerStats, Form1.FormatDashboardPlayerStats(snapshot));
+        SetLabelText(lblTargetHp, snapshot.TargetHp);
+        SetLabelText(lblParty, snapshot.Party);
+        SetLabelText(lblEmergency, snapshot.Emergency);
+        SetLabelText(lblServerConnection, "●  " + FormatServerConnection(snapshot.ServerConnection));
 
         lblServerConnection.ForeColor = snapshot.ServerConnection switch
         {
@@ -76,7 +76,7 @@ public partial class LiveRunStateForm : Form
     /// </summary>
     internal void UpdateStatus(string status)
     {
-        SetHelpLabelText(lblStatus, "●  STATUS  •  " + status.ToUpperInvariant());
+        SetLabelText(lblStatus, "●  STATUS  •  " + status.ToUpperInvariant());
         lblStatus.ForeColor = status.StartsWith("Error:", StringComparison.OrdinalIgnoreCase)
             ? FuturisticPalette.Danger
             : FuturisticPalette.Success;

@@ -294,7 +294,7 @@ internal static class PartyInviteReader
                 screenshotSize.Height * 3 / 10),
             new Rectangle(Point.Empty, screenshotSize));
         var minimumRunLength = Math.Max(45, Math.Min(140, screenshotSize.Width / 35));
-        var sameRowTolerance = Math.Max(10, screenshotSize.Height / 80);
+        var minimumCandidateRows = Math.Max(10, screenshotSize.Height / 80);
         ButtonCandidate? activeCandidate = null;
         ButtonCandidate? bestCandidate = null;
 
@@ -332,7 +332,7 @@ internal static class PartyInviteReader
         CommitCandidate(activeCandidate, ref bestCandidate);
 
         if (bestCandidate is null ||
-            bestCandidate.Rows < sameRowTolerance ||
+            bestCandidate.Rows < minimumCandidateRows ||
             bestCandidate.Width > screenshotSize.Width / 3)
         {
             return false;

@@ -121,12 +121,12 @@ internal static class RespawnVisualDetector
         // Start with the user's calibrated region. If that legacy behavior does
         // not satisfy any enabled profile, optionally search for an exact
         // title-strip band anywhere on the client area.
-        var visible = EvaluateProfiles(reader, searchBounds, config);
+        var best = EvaluateProfiles(reader, searchBounds, config);
         // A visible result from the calibrated region is returned at once, even if a framed box
         // might score higher.
-        if (visible.IsVisible || !config.AutoLocateWindow)
+        if (best.IsVisible || !config.AutoLocateWindow)
         {
-            return visible;
+            return best;
         }
 
         foreach (var profile in GetProfiles(config))
@@ -139,13 +139,13 @@ internal static class RespawnVisualDetector
             var framedResult = Evaluate(reader, framedBounds, profile, config);
             // A framed result replaces the current one on confidence alone, so the value returned
             // can still be not visible; it is simply the highest score seen.
-            if (framedResult.ConfidencePercent > visible.ConfidencePercent)
+            if (framedResult.ConfidencePercent > best.ConfidencePercent)
             {
-                visible = framedResult;
+                best = framedResult;
             }
         }
 
-        return visible;
+        return best;
     }
 
     private static RespawnWindowDetectionResult EvaluateProfiles(

@@ -255,12 +255,12 @@ internal sealed class GameForm : Form
         }
     }
 
-    private static void Gauge(Graphics g, Rectangle bar, Color fill, Color back, int value, int max, bool text)
+    private static void Gauge(Graphics g, Rectangle bar, Color fill, Color back, int value, int max, bool showText)
     {
         Fill(g, bar, back);
         Fill(g, new Rectangle(bar.X, bar.Y, bar.Width * value / max, bar.Height), fill);
         // Spaced around the slash: tesseract, the OCR stand-in, misreads digits run into it.
-        if (text) g.DrawString($"{value} / {max}", TextFont, Brushes.White, 130, bar.Y);
+        if (showText) g.DrawString($"{value} / {max}", TextFont, Brushes.White, 130, bar.Y);
     }
 
     private static void Fill(Graphics g, Rectangle area, Color color)

@@ -389,12 +389,12 @@ int16_t GetAsyncKeyState(int32_t vk)
     int16_t r = 0;
     if (!enter()) return 0;
     /* The generic modifier keys read as down when either side is. */
-    KeyCode a = vk_keycode(vk), b = 0;
-    if (vk == 0x10) b = vk_keycode(0xA1);
-    else if (vk == 0x11) b = vk_keycode(0xA3);
-    else if (vk == 0x12) b = vk_keycode(0xA5);
-    if ((a || b) && XQueryKeymap(dpy_, keys) && !xerror_) {
-        if ((a && (keys[a / 8] >> (a % 8) & 1)) || (b && (keys[b / 8] >> (b % 8) & 1)))
+    KeyCode key = vk_keycode(vk), rightKey = 0;
+    if (vk == 0x10) rightKey = vk_keycode(0xA1);
+    else if (vk == 0x11) rightKey = vk_keycode(0xA3);
+    else if (vk == 0x12) rightKey = vk_keycode(0xA5);
+    if ((key || rightKey) && XQueryKeymap(dpy_, keys) && !xerror_) {
+        if ((key && (keys[key / 8] >> (key % 8) & 1)) || (rightKey && (keys[rightKey / 8] >> (rightKey % 8) & 1)))
             r = (int16_t)0x8000;
     }
     leave();
